@@ -1,0 +1,3 @@
+namespace SydeVan;
+
+internal enum Look { Primary, Ghost, Caption, Close, Community, Seal, Link }
