@@ -113,7 +113,7 @@ internal sealed class FakeUpstream : HttpMessageHandler
             ReadAsync(buffer.AsMemory(offset, count), token).AsTask();
 
         // The overload modern copies call; the other reads route through it so all of them are paced.
-        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken token = default)
+        public async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken token = default)
         {
             if (position >= body.Length) return 0;
             if (owner.DelayMs > 0) await Task.Delay(owner.DelayMs, token).ConfigureAwait(false);

@@ -465,7 +465,7 @@ internal sealed class InkDialog : Form, IBackdrop
         base.WndProc(ref m);
         // WM_NCHITTEST is handled after the base call has filled in the result. Only an HTCLIENT
         // (1) hit inside the header becomes HTCAPTION (2). All other results stay as they are.
-        if (m.Msg == 0x84 && m.Result == 1)
-            if (PointToClient(Backdrop.ScreenPoint(m.LParam)).Y < Header) m.Result = 2;
+        if (m.Msg == 0x84 && m.Result == (IntPtr)1)
+            if (PointToClient(Backdrop.ScreenPoint(m.LParam)).Y < Header) m.Result = (IntPtr)2;
     }
 }

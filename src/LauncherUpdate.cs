@@ -45,8 +45,8 @@ internal static class LauncherUpdate
             long total = 0;
             var buffer = new byte[65536];
             int last = -1;
-            await using (var input = await response.Content.ReadAsStreamAsync(link.Token).ConfigureAwait(false))
-            await using (var output = new FileStream(zip, FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true))
+            using (var input = await response.Content.ReadAsStreamAsync(link.Token).ConfigureAwait(false))
+            using (var output = new FileStream(zip, FileMode.Create, FileAccess.Write, FileShare.None, 65536, useAsync: true))
             {
                 int read;
                 while ((read = await input.ReadAsync(buffer, link.Token).ConfigureAwait(false)) > 0)
@@ -293,8 +293,7 @@ internal static class Program
             return;
         }
         Slot = slot;
-        var own = Environment.ProcessPath;
-        if (own is not null) LauncherUpdate.Cleanup(own);
+        LauncherUpdate.Cleanup(Application.ExecutablePath);
         Application.ThreadException += (_, _) =>
             MessageBox.Show("화면 처리 중 오류가 발생했습니다. 접속기를 다시 시작해 주세요.", "calvotra");
         var captureHome = args.Contains("--capture-home");

@@ -468,7 +468,7 @@ internal sealed partial class PackStore : IDisposable
         {
             return !File.Exists(StatusPath)
                 ? new PackStatus()
-                : JsonSerializer.Deserialize(File.ReadAllBytes(StatusPath), PackStatus.Json) ?? new PackStatus();
+                : JsonSerializer.Deserialize<PackStatus>(File.ReadAllBytes(StatusPath), PackStatus.Json) ?? new PackStatus();
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or NotSupportedException) { return new PackStatus(); }
     }
@@ -554,7 +554,7 @@ internal sealed partial class PackStore : IDisposable
             counted(read);
             return read;
         }
-        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken token = default)
+        public async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken token = default)
         {
             var read = await inner.ReadAsync(buffer, token).ConfigureAwait(false);
             counted(read);

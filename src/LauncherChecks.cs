@@ -1,0 +1,241 @@
+using System.Diagnostics;
+using System.Text;
+using System.Text.Json;
+
+namespace SydeVan;
+
+// 접속기 자체 점검(--self-test). 임시 폴더에만 쓴다.
+internal static class LauncherChecks
+{
+    private sealed class Failed(string what) : Exception(what);
+
+    private static int passed, failed;
+    private static readonly string Temp = Path.Combine(Path.GetTempPath(), "sydevan-checks-" + Environment.ProcessId);
+
+    public static int Run()
+    {
+        // Before anything reads Preferences.DirectoryPath, so no check touches the user's files.
+        Directory.CreateDirectory(Temp);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Temp, "data"));
+        Environment.SetEnvironmentVariable("HOME", Temp);
+        Check("pack names and lists", PackNamesAndLists);
+        Check("presence report", PresenceReport);
+        Check("news feed rules", NewsFeedRules);
+        Check("news cache", NewsCacheRoundTrip);
+        Check("preferences", PreferencesRoundTrip);
+        Check("policy", PolicyRules);
+        Check("release parse", ReleaseParse);
+        Check("memory figure", () => Is(LauncherMemory.Gb(3L << 30) == "3.0GB" && LauncherMemory.Gb(1L << 29) == "0.5GB", "Gb"));
+        Check("slots", Slots);
+        Console.WriteLine($"{passed} passed, {failed} failed");
+        try { Directory.Delete(Temp, true); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        return failed == 0 ? 0 : 1;
+    }
+
+    private static void Check(string name, Action body)
+    {
+        try { body(); passed++; }
+        catch (Exception e)
+        {
+            failed++;
+            Console.WriteLine($"FAILED {name}: {(e is Failed ? e.Message : e.ToString())}");
+        }
+    }
+
+    private static void Is(bool condition, string what)
+    {
+        if (!condition) throw new Failed(what);
+    }
+
+    private static void Throws<T>(Action body, string what) where T : Exception
+    {
+        try { body(); }
+        catch (T) { return; }
+        throw new Failed(what + ": no " + typeof(T).Name);
+    }
+
+    private static byte[] Json(object value) => JsonSerializer.SerializeToUtf8Bytes(value);
+    private static JsonElement Element(object value) => JsonDocument.Parse(Json(value)).RootElement;
+    private static object Record(PackEntry p) => new { name = p.Name, bytes = p.Bytes, sha256 = p.Sha256, mount = p.Mount };
+
+    private static void PackNamesAndLists()
+    {
+        byte[] a = PackTestData.Bytes(1, 300), b = PackTestData.Bytes(2, 300);
+        PackEntry boot = PackTestData.Entry("core", a), plain = PackTestData.Entry("maps_1", b) with { Mount = null! };
+        Is(PackNames.Valid(boot.Name) && !PackNames.Valid(boot.Name.ToUpperInvariant()) && !PackNames.Valid(boot.Name + "\n")
+            && !PackNames.Valid("x/" + boot.Name) && PackNames.Prefix(boot.Name) == boot.Sha256[..16], "pack names");
+        var list = PackList.Parse(Json(new
+        {
+            release = "r-1.2",
+            packs = new object[]
+            {
+                Record(boot), Record(plain), Record(boot),
+                new { name = boot.Name.Replace("core", "other"), bytes = 300, sha256 = new string('0', 64) },
+                new { name = 5 }, "text",
+            },
+        }), out var skipped);
+        Is(list.Release == "r-1.2" && list.Packs.Count == 2 && skipped == 3, $"records: {list.Packs.Count} kept, {skipped} skipped");
+        Is(list.StartPacks.Single() == boot && list.Find(plain.Name) == plain, "start packs");
+        Is(PackList.Parse(list.ToJson(), out _).Packs.SequenceEqual(list.Packs), "ToJson round trip");
+        Is(PackList.Parse(Json(new { release = "r", packs = new[] { Record(plain) } }), out _).StartPacks.Count() == 1, "unmarked list starts all");
+        Throws<JsonException>(() => PackList.Parse(Json(new { release = "r", packs = new[] { Record(boot), Record(boot with { Bytes = 301 }) } }), out _), "disagreeing duplicate");
+        Throws<JsonException>(() => PackList.Parse(Json(new { release = "-r", packs = new object[0] }), out _), "release id");
+        Throws<JsonException>(() => PackList.Parse(Json(new { release = "r\n", packs = new object[0] }), out _), "release id newline");
+        Throws<JsonException>(() => PackList.Parse(Json(new { release = "r" }), out _), "no packs");
+        // Five packs of 2,000,000,000 bytes pass one by one but not as a total.
+        var huge = Enumerable.Range(0, 5).Select(i =>
+        {
+            var sha = i.ToString("x16") + new string('0', 48);
+            return (object)new { name = $"big-{i:x16}.pck", bytes = 2_000_000_000L, sha256 = sha };
+        }).ToArray();
+        Throws<JsonException>(() => PackList.Parse(Json(new { release = "r", packs = huge }), out _), "total");
+        Is(PackList.Parse(Json(new { release = "r", packs = huge.Take(4) }), out _).Packs.Count == 4, "total at the cap");
+    }
+
+    private static void PresenceReport()
+    {
+        object Channel(int id, bool online, int players) => new { id, online, players, capacity = 100 };
+        var report = Population.Parse(Element(new { channels = new[] { Channel(1, true, 12), Channel(2, false, 40), Channel(3, true, 3) }, ai_hunting = 7 }));
+        Is(report is { Players: 22, Complete: false } && report.Details == "1채널 12명 · 2채널 확인 불가 · 3채널 3명 · AI 사냥 7명", "partial report: " + report);
+        Is(Population.Parse(Element(new { channels = new[] { Channel(1, true, 0) }, ai_hunting = "x" })) is { Players: 0, Complete: true }, "complete report");
+        Throws<JsonException>(() => Population.Parse(Element(new { channels = new[] { Channel(1, true, 1), Channel(1, true, 1) } })), "duplicate id");
+        Throws<JsonException>(() => Population.Parse(Element(new { channels = new[] { new { id = 1, online = true, players = 101, capacity = 100 } } })), "over capacity");
+        Throws<JsonException>(() => Population.Parse(Element(new { channels = new object[0] })), "no channels");
+        Throws<IOException>(() => Population.Parse(Element(new { channels = new[] { Channel(1, false, 1) } })), "none online");
+    }
+
+    private static readonly DateTime Now = new(2026, 12, 14, 12, 0, 0, DateTimeKind.Utc);
+
+    private static byte[] Feed(params object[] items) => Json(new { format = 1, items });
+
+    internal static byte[] Png(int width, int height, Color color)
+    {
+        using var bitmap = new Bitmap(width, height);
+        using (var g = Graphics.FromImage(bitmap)) g.Clear(color);
+        using var stream = new MemoryStream();
+        bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+        return stream.ToArray();
+    }
+
+    private static void NewsFeedRules()
+    {
+        var feed = NewsFeed.Parse(Feed(
+            new { title = "지난 소식", until = "2026-12-01T00:00:00Z" },
+            new { title = "날짜 오류", until = "someday" },
+            new { title = "  ", text = "제목 없음" },
+            new { tag = "점검 안내", title = "정기\u202E 점검", text = "오늘\n밤", date = "2026-12-14", url = "http://dalbelix.example/x", image = "https://dalbelix.com/a?x.png" },
+            new { title = "새 지역", url = "https://dalbelix.example/n", image = "https://www.dalbelix.com/n.jpg", until = "2026-12-31" }), Now);
+        Is(!feed.BuiltIn && feed.Items.Count == 2, $"kept {feed.Items.Count} items");
+        Is(feed.Items[0] is { Tag: "점검 안", Title: "정기 점검", Text: "오늘 밤", Url: null, Image: null }, "first item: " + feed.Items[0]);
+        Is(feed.Items[1] is { Url: "https://dalbelix.example/n", Image: "https://www.dalbelix.com/n.jpg" }, "second item: " + feed.Items[1]);
+        Throws<JsonException>(() => NewsFeed.Parse(Feed(new { title = "지난", until = "2020-01-01" }), Now), "all expired");
+        Throws<JsonException>(() => NewsFeed.Parse(Json(new { format = 2, items = new[] { new { title = "x" } } }), Now), "format");
+        Throws<JsonException>(() => NewsFeed.Parse(new byte[NewsFeed.MaxJsonBytes + 1], Now), "size");
+        Is(NewsFeed.Clean("ab \t c\u200F d😀", 6) == "ab c d" && NewsFeed.Clean(null, 5) == "", "Clean");
+        Is(NewsFeed.LinkAllowed("https://www.dalbelix.example/p") && !NewsFeed.LinkAllowed("https://dalbelix.example.evil.com/")
+            && !NewsFeed.LinkAllowed("https://user@dalbelix.example/"), "LinkAllowed");
+        Is(NewsFeed.ImageAllowed("https://dalbelix.com/i/a.JPEG") && !NewsFeed.ImageAllowed("https://dalbelix.com:8443/a.png")
+            && !NewsFeed.ImageAllowed("https://dalbelix.com/a.gif") && !NewsFeed.ImageAllowed("http://dalbelix.com/a.png"), "ImageAllowed");
+        using (var good = NewsFeed.Decode(Png(32, 20, Color.Teal))) Is(good is { Width: 32, Height: 20 }, "Decode a PNG");
+        Is(NewsFeed.Decode(Png(8, 8, Color.Teal)) is null, "Decode a tiny PNG");
+        var jpegAsPng = Png(32, 32, Color.Red);
+        using (var bitmap = new Bitmap(32, 32))
+        using (var stream = new MemoryStream())
+        {
+            bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Bmp);
+            var bmp = stream.ToArray();
+            Array.Copy(jpegAsPng, bmp, 8);
+            Is(NewsFeed.Decode(bmp) is null, "Decode a BMP under a PNG header");
+        }
+        Is(NewsFeed.Decode(Encoding.ASCII.GetBytes("not an image at all")) is null, "Decode text");
+    }
+
+    private static void NewsCacheRoundTrip()
+    {
+        var json = Feed(new { title = "캐시", image = "https://dalbelix.com/keep.png" });
+        NewsCache.SaveFeed(json);
+        Is(NewsCache.LoadFeed(Now)?.Items.Single().Title == "캐시", "saved feed loads");
+        Is(NewsCache.LoadFeed(DateTime.UtcNow + TimeSpan.FromDays(31)) is null, "a feed older than 30 days");
+        NewsCache.SaveImage("https://dalbelix.com/keep.png", [1, 2, 3]);
+        NewsCache.SaveImage("https://dalbelix.com/old.png", [4]);
+        NewsCache.Prune(NewsFeed.Parse(json, Now));
+        Is(NewsCache.LoadImage("https://dalbelix.com/keep.png")?.Length == 3 && NewsCache.LoadImage("https://dalbelix.com/old.png") is null, "Prune");
+        Is(Path.GetFileName(NewsCache.ImagePath("u")).Length == "img-.bin".Length + 24, "image name");
+        File.WriteAllText(Path.Combine(NewsCache.Folder, "news.json"), "{");
+        Is(NewsCache.LoadFeed(Now) is null, "a corrupt feed");
+    }
+
+    private static void PreferencesRoundTrip()
+    {
+        var path = Path.Combine(Preferences.DirectoryPath, "preferences.json");
+        Is(Preferences.DirectoryPath.StartsWith(Temp, StringComparison.Ordinal), "preferences outside the check folder");
+        Is(Preferences.Load() is { Muted: false, PreventSleep: true, PrefetchPacks: true }, "defaults");
+        Is(new Preferences { Muted = true, PrefetchPacks = false }.Save(), "save");
+        Is(Preferences.Load() is { Muted: true, PreventSleep: true, PrefetchPacks: false }, "saved values");
+        File.WriteAllText(path, "{\"Muted\":true}");
+        Is(Preferences.Load() is { Muted: true, PreventSleep: true, PrefetchPacks: true }, "missing keys keep defaults");
+        File.WriteAllText(path, "{\"Muted\":");
+        Is(Preferences.Load() is { Muted: false }, "corrupt file");
+        File.Delete(path);
+    }
+
+    private static void PolicyRules()
+    {
+        Is(Policy.Allowed("https://play.dalbelix.example/play") && Policy.Allowed("https://www.dalbelix.example/")
+            && !Policy.Allowed("http://dalbelix.example/") && !Policy.Allowed("https://dalbelix.example:444/")
+            && !Policy.Allowed("https://a@dalbelix.example/") && !Policy.Allowed("https://evil.example/")
+            && !Policy.Allowed("not a url"), "Allowed");
+        Is(Policy.Newer("0.2.2") && Policy.Newer("1.0") && !Policy.Newer("0.2.1") && !Policy.Newer("0.2.0.9")
+            && !Policy.Newer("latest"), "Newer");
+    }
+
+    internal static object Release(string version = "0.3.0", long bytes = 2_000_000, string sha = "", byte[]? signature = null) => new
+    {
+        version,
+        platform = "win-x64",
+        download_url = "https://play.dalbelix.example/launcher/belvirel-" + version + ".zip",
+        download_bytes = bytes,
+        sha256 = sha.Length > 0 ? sha : new string('A', 64),
+        signature = Convert.ToBase64String(signature ?? new byte[64]),
+        note = "새 접속기\u0007" + new string('가', 200),
+    };
+
+    private static void ReleaseParse()
+    {
+        var release = LauncherRelease.Parse(Element(Release()));
+        Is(release.Sha256 == new string('a', 64) && release.Bytes == 2_000_000 && release.Note.Length == 160
+            && !release.Note.Contains('\u0007'), "release fields");
+        Throws<JsonException>(() => LauncherRelease.Parse(Element(Release(bytes: 999_999))), "size");
+        Throws<JsonException>(() => LauncherRelease.Parse(Element(Release(signature: new byte[63]))), "signature length");
+        Throws<JsonException>(() => LauncherRelease.Parse(Element(Release(version: "next"))), "version");
+        Throws<KeyNotFoundException>(() => LauncherRelease.Parse(Element(new { version = "0.3.0" })), "missing fields");
+        var elsewhere = JsonSerializer.Serialize(Release()).Replace("https://play.dalbelix.example", "https://files.example");
+        Throws<JsonException>(() => LauncherRelease.Parse(JsonDocument.Parse(elsewhere).RootElement), "download host");
+    }
+
+    private static void Slots()
+    {
+        var name = "Local\\SydeVanCheck-" + Guid.NewGuid().ToString("N");
+        var first = Program.TakeSlot(name);
+        var second = Program.TakeSlot(name);
+        var third = Program.TakeSlot(name);
+        Is(first?.Slot == 1 && second?.Slot == 2 && third is null, "two slots, then none");
+        first!.Value.Mutex.ReleaseMutex();
+        first.Value.Mutex.Dispose();
+        var again = Program.TakeSlot(name);
+        Is(again?.Slot == 1, "a freed slot is taken again");
+        foreach (var held in new[] { second, again }) { held!.Value.Mutex.ReleaseMutex(); held.Value.Mutex.Dispose(); }
+    }
+
+    /// <summary>--pack-race-child ROOT NAME SEED SIZE DIEAFTER: downloads one pack from a
+    /// FakeUpstream that ends this process mid-stream.</summary>
+    public static int PackRaceChild(string[] args)
+    {
+        var body = PackTestData.Bytes(int.Parse(args[3]), int.Parse(args[4]));
+        var upstream = new FakeUpstream { DieAfter = long.Parse(args[5]), ChunkBytes = 16 * 1024 };
+        upstream.Put(args[2], body);
+        using var store = new PackStore(args[1], new Uri("http://127.0.0.1:1"), upstream);
+        return store.DownloadAsync(args[2], null, CancellationToken.None).GetAwaiter().GetResult() ? 0 : 3;
+    }
+}
