@@ -18,12 +18,14 @@ internal static class LauncherChecks
         Directory.CreateDirectory(Temp);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Temp, "data"));
         Environment.SetEnvironmentVariable("HOME", Temp);
+        Environment.SetEnvironmentVariable("SYDEVAN_ORIGIN", null);
         Check("pack names and lists", PackNamesAndLists);
         Check("presence report", PresenceReport);
         Check("news feed rules", NewsFeedRules);
         Check("news cache", NewsCacheRoundTrip);
         Check("preferences", PreferencesRoundTrip);
         Check("policy", PolicyRules);
+        Check("origin setting", OriginSetting);
         Check("release parse", ReleaseParse);
         Check("memory figure", () => Is(LauncherMemory.Gb(3L << 30) == "3.0GB" && LauncherMemory.Gb(1L << 29) == "0.5GB", "Gb"));
         Check("slots", Slots);
@@ -188,6 +190,23 @@ internal static class LauncherChecks
             && !Policy.Allowed("not a url"), "Allowed");
         Is(Policy.Newer("0.2.2") && Policy.Newer("1.0") && !Policy.Newer("0.2.1") && !Policy.Newer("0.2.0.9")
             && !Policy.Newer("latest"), "Newer");
+    }
+
+    private static void OriginSetting()
+    {
+        const string origin = "http://127.0.0.1:8765";
+        bool Local() => Policy.Allowed(origin + "/play") || NewsFeed.ImageAllowed(origin + "/launcher/a.png");
+        Environment.SetEnvironmentVariable("SYDEVAN_ORIGIN", origin);
+        try
+        {
+            Is(Policy.Allowed(origin + "/play") && NewsFeed.ImageAllowed(origin + "/launcher/a.png")
+                && !Policy.Allowed("http://127.0.0.1:8766/play") && !Policy.Allowed("https://127.0.0.1:8765/play")
+                && !NewsFeed.ImageAllowed("http://localhost:8765/a.png") && Policy.Allowed("https://dalbelix.example/"), "with the setting");
+            Is(Policy.Game == origin && Policy.Address(NewsFeed.Address) == origin + "/launcher/news.json"
+                && PackStore.ForLauncher().Origin.AbsoluteUri == origin + "/", "addresses on the origin");
+        }
+        finally { Environment.SetEnvironmentVariable("SYDEVAN_ORIGIN", null); }
+        Is(!Local() && Policy.Game == Policy.GameOrigin && Policy.Address(Policy.ReleaseUrl) == Policy.ReleaseUrl, "without the setting");
     }
 
     internal static object Release(string version = "0.3.0", long bytes = 2_000_000, string sha = "", byte[]? signature = null) => new

@@ -337,6 +337,16 @@ internal static class Policy
     public const string Version = "0.2.1";
     public const string CommunityUrl = "https://open.kakao.com/o/g3H14bli";
     public const string ReleaseUrl = "https://play.dalbelix.example/launcher/release.json";
+    public const string PresenceUrl = GameOrigin + "/launcher/presence.json";
+
+    // SYDEVAN_ORIGIN (such as http://127.0.0.1:8765) points every address the launcher calls at
+    // that one origin, at the same paths. Read from the environment, so a restarted launcher keeps
+    // it; unset, nothing changes.
+    public static Uri? TestOrigin =>
+        Uri.TryCreate(Environment.GetEnvironmentVariable("SYDEVAN_ORIGIN"), UriKind.Absolute, out var origin) ? origin : null;
+    public static string Address(string address) =>
+        TestOrigin is { } origin ? new Uri(origin, new Uri(address).PathAndQuery).AbsoluteUri : address;
+    public static string Game => Address(GameOrigin).TrimEnd('/');
 
     public static bool Allowed(string address) =>
         Uri.TryCreate(address, UriKind.Absolute, out var uri) && uri.Scheme == "https"
@@ -346,7 +356,9 @@ internal static class Policy
         && uri.Port == 443 && uri.UserInfo.Length == 0
         || TestGame(uri);
 
-    private static bool TestGame(Uri uri) => false;
+    internal static bool TestGame(Uri? uri) => uri is not null && TestOrigin is { } origin
+        && uri.Scheme == origin.Scheme && uri.Port == origin.Port
+        && uri.Host.Equals(origin.Host, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Only a strictly higher version counts. An unparsable version never does.

@@ -128,7 +128,7 @@ internal sealed record NewsFeed(IReadOnlyList<NewsItem> Items, bool BuiltIn)
                 uri.AbsolutePath.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase));
     }
 
-    private static bool TestImageHost(Uri uri) => false;
+    private static bool TestImageHost(Uri uri) => Policy.TestGame(uri);
 
     /// <summary>
     /// PNG/JPEG pelo cabeçalho, dentro dos limites, recomposto em Bitmap novo antes de soltar o fluxo. Fora dos limites = nulo.

@@ -70,7 +70,7 @@ internal sealed partial class PackStore : IDisposable
     }
 
     public static PackStore ForLauncher() => new(
-        Path.Combine(Preferences.DirectoryPath, "packs"), new Uri("https://play.game.example"));
+        Path.Combine(Preferences.DirectoryPath, "packs"), new Uri(Policy.Game));
 
     public void Dispose()
     {
