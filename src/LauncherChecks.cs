@@ -29,6 +29,16 @@ internal static class LauncherChecks
         Check("release parse", ReleaseParse);
         Check("memory figure", () => Is(LauncherMemory.Gb(3L << 30) == "3.0GB" && LauncherMemory.Gb(1L << 29) == "0.5GB", "Gb"));
         Check("slots", Slots);
+        Check("store resolve", StoreResolve);
+        Check("store resume after death", StoreResumeAfterDeath);
+        Check("store range ignored", StoreRangeIgnored);
+        Check("store corrupt and backoff", StoreCorruptBackoff);
+        Check("store asks no gzip", () => { var (s, up, p) = Store(1); up.Gzip = true; Is(Run(s.DownloadAsync(p.Name, null, default)) && up.Count("[gzip]") == 0, "gzip asked"); });
+        Check("store lock holders", StoreLockHolders);
+        Check("store fresh", StoreFresh);
+        Check("store prune", StorePrune);
+        Check("store status", StoreStatus);
+        Check("store lists", StoreLists);
         Console.WriteLine($"{passed} passed, {failed} failed");
         try { Directory.Delete(Temp, true); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
@@ -245,6 +255,150 @@ internal static class LauncherChecks
         var again = Program.TakeSlot(name);
         Is(again?.Slot == 1, "a freed slot is taken again");
         foreach (var held in new[] { second, again }) { held!.Value.Mutex.ReleaseMutex(); held.Value.Mutex.Dispose(); }
+    }
+
+    private static T Run<T>(Task<T> task) => task.GetAwaiter().GetResult();
+
+    private static DateTime clock;
+
+    // A store in a folder of its own with one listed pack on its FakeUpstream.
+    private static (PackStore store, FakeUpstream upstream, PackEntry pack) Store(int seed, int size = 200_000, FakeUpstream? upstream = null, string? root = null)
+    {
+        clock = Now;
+        var body = PackTestData.Bytes(seed, size);
+        upstream ??= new FakeUpstream { ChunkBytes = 16 * 1024 };
+        var pack = PackTestData.Entry("pack" + seed, body);
+        upstream.Put(pack.Name, body);
+        var store = new PackStore(root ?? Path.Combine(Temp, "store-" + Guid.NewGuid().ToString("N")), new Uri("http://127.0.0.1:1"), upstream, () => clock);
+        store.UseLists(new PackList("r1", [pack]), null);
+        return (store, upstream, pack);
+    }
+
+    private static bool Holds(PackStore store, PackEntry pack) =>
+        File.Exists(store.FinalPath(pack.Name)) && PackTestData.Sha(File.ReadAllBytes(store.FinalPath(pack.Name))) == pack.Sha256;
+
+    private static void StoreResolve()
+    {
+        var (store, upstream, pack) = Store(2);
+        Is(Run(store.ResolveAsync(pack.Name, TimeSpan.FromSeconds(20), default)) == store.FinalPath(pack.Name) && Holds(store, pack), "missing pack downloaded");
+        Is(Run(store.ResolveAsync(pack.Name, TimeSpan.FromSeconds(20), default)) is not null && upstream.Requests.Count == 1, "stored pack served");
+        var bytes = File.ReadAllBytes(store.FinalPath(pack.Name));
+        bytes[10] ^= 1;
+        File.WriteAllBytes(store.FinalPath(pack.Name), bytes);
+        Is(Run(store.ResolveAsync(pack.Name, TimeSpan.FromSeconds(20), default)) is not null && Holds(store, pack) && upstream.Requests.Count == 2, "tampered pack fetched again");
+        Is(Run(store.ResolveAsync("not-a-pack", TimeSpan.FromSeconds(1), default)) is null, "invalid name");
+    }
+
+    private static void StoreResumeAfterDeath()
+    {
+        var root = Path.Combine(Temp, "race");
+        var pack = PackTestData.Entry("pack3", PackTestData.Bytes(3, 200_000));
+        var child = Process.Start(new ProcessStartInfo(Application.ExecutablePath)
+        {
+            UseShellExecute = false,
+            ArgumentList = { "--pack-race-child", root, pack.Name, "3", "200000", "100000" },
+        })!;
+        Is(child.WaitForExit(60_000) && child.ExitCode == 7, "the child did not die mid-stream");
+        var (store, upstream, _) = Store(3, root: root);
+        var part = store.PartLength(pack.Name);
+        Is(part is > 0 and <= 100_000, $"part of {part} bytes");
+        Is(Run(store.DownloadAsync(pack.Name, null, default)) && Holds(store, pack), "resumed pack");
+        Is(upstream.Requests.SequenceEqual([$"/play/p/{pack.Name} from {part}"]), "requests: " + string.Join(", ", upstream.Requests));
+    }
+
+    private static void StoreRangeIgnored()
+    {
+        var (store, upstream, pack) = Store(4, upstream: new FakeUpstream { IgnoreRange = true });
+        Directory.CreateDirectory(store.Work);
+        File.WriteAllBytes(Path.Combine(store.Work, pack.Name + ".part"), PackTestData.Bytes(4, 200_000).Take(50_000).ToArray());
+        Is(Run(store.DownloadAsync(pack.Name, null, default)) && Holds(store, pack) && upstream.Count("from 50000") == 1, "whole answer to a range");
+    }
+
+    private static void StoreCorruptBackoff()
+    {
+        var (store, upstream, pack) = Store(5);
+        upstream.Corrupt = true;
+        Throws<InvalidDataException>(() => Run(store.DownloadAsync(pack.Name, null, default)), "corrupt bytes");
+        upstream.Corrupt = false;
+        Is(!File.Exists(store.FinalPath(pack.Name)) && !Run(store.DownloadAsync(pack.Name, null, default)) && upstream.Requests.Count == 1, "backoff");
+        clock += PackStore.FailureBackoff;
+        Is(Run(store.DownloadAsync(pack.Name, null, default)) && Holds(store, pack), "after the backoff");
+    }
+
+    private static void StoreLockHolders()
+    {
+        var (store, upstream, pack) = Store(6, upstream: new FakeUpstream { ChunkBytes = 16 * 1024, DelayMs = 10 });
+        using var other = new PackStore(store.Root, new Uri("http://127.0.0.1:1"), upstream);
+        other.UseLists(store.Current, null);
+        var both = Run(Task.WhenAll(store.DownloadAsync(pack.Name, null, default), other.DownloadAsync(pack.Name, null, default)));
+        Is(both.All(done => done) && Holds(store, pack) && upstream.Requests.Count == 1, $"{upstream.Requests.Count} downloads");
+    }
+
+    private static void StoreFresh()
+    {
+        var (store, _, pack) = Store(7, 1000);
+        Is(!store.Fresh(pack.Name, out _, out _), "fresh before serving");
+        Run(store.ResolveAsync(pack.Name, TimeSpan.FromSeconds(20), default));
+        Is(store.Fresh(pack.Name, out var path, out var length) && path == store.FinalPath(pack.Name) && length == 1000, "fresh after serving");
+        clock += PackStore.FreshFor + TimeSpan.FromSeconds(1);
+        Is(!store.Fresh(pack.Name, out _, out _), "stale stamp");
+        clock = Now;
+        File.AppendAllText(path, "x");
+        Is(!store.Fresh(pack.Name, out _, out _), "changed file");
+    }
+
+    private static void StorePrune()
+    {
+        var (store, _, listed) = Store(8, 1000);
+        Run(store.DownloadAsync(listed.Name, null, default));
+        var old = Now - PackStore.KeepUnused - TimeSpan.FromDays(1);
+        string Put(string name)
+        {
+            var path = name.EndsWith(".pck") ? store.FinalPath(name) : Path.Combine(store.Work, name);
+            File.WriteAllBytes(path, [1, 2]);
+            File.SetLastWriteTimeUtc(path, old);
+            return path;
+        }
+        var unused = Put(PackTestData.Name("gone", [1]));
+        var recent = PackTestData.Name("recent", [2]);
+        File.WriteAllBytes(store.FinalPath(recent), [1]);
+        var held = Put(PackTestData.Name("held", [3]) + ".part");
+        var dropped = Put(PackTestData.Name("dropped", [4]) + ".part");
+        var bad = Put("x.pck.bad-1");
+        File.SetLastWriteTimeUtc(store.FinalPath(listed.Name), old);
+        using (PackLock.TryTake(Path.Combine(store.Work, PackTestData.Name("held", [3]) + ".lock")))
+            Is(store.Prune(force: true) is (3, 6), "pruned count");
+        Is(File.Exists(store.FinalPath(listed.Name)) && File.Exists(store.FinalPath(recent)) && File.Exists(held)
+            && !File.Exists(unused) && !File.Exists(dropped) && !File.Exists(bad), "pruned files");
+        Is(store.ReadStatus().PrunedFiles == 3 && store.Prune() is null, "prune again at once");
+    }
+
+    private static void StoreStatus()
+    {
+        var (store, _, pack) = Store(9, 1000);
+        Run(store.DownloadAsync(pack.Name, null, default));
+        store.CountPrefetched();
+        store.FlushStatus(true);
+        var text = File.ReadAllText(store.StatusPath);
+        Is(text.Contains("\"bytes_downloaded\": 1000") && text.Contains("\"current_release\": \"r1\""), "snake_case file");
+        Is(store.ReadStatus() is { Downloads: 1, Prefetched: 1, StoredFiles: 1, StoredBytes: 1000, DownloadFailures: 0 }, "status read back");
+    }
+
+    private static void StoreLists()
+    {
+        var (store, upstream, pack) = Store(10, 1000);
+        upstream.PutPath("/play/packs.json", store.Current!.ToJson());
+        store.UseLists(null, new PackList("old", [pack]));
+        Is(Run(store.RefreshListsAsync(default)) && store.Current?.Find(pack.Name) == pack && store.Next is null, "answered lists");
+        using (var offline = new PackStore(store.Root, new Uri("http://127.0.0.1:1")))
+        {
+            Is(offline.Current?.Release == "r1" && offline.Next is null, "cached lists reloaded");
+            Is(!Run(offline.RefreshListsAsync(default)) && offline.Current?.Release == "r1" && offline.ListsCheckedUtc is null, "unanswered keeps the lists");
+        }
+        upstream.PutPath("/play/packs.json", Encoding.UTF8.GetBytes("{\"release\": 1}"));
+        Is(Run(store.RefreshListsAsync(default)) && store.Current is null, "an invalid list clears");
+        using var reloaded = new PackStore(store.Root, new Uri("http://127.0.0.1:1"));
+        Is(reloaded.Current is null, "cleared cache");
     }
 
     /// <summary>--pack-race-child ROOT NAME SEED SIZE DIEAFTER: downloads one pack from a

@@ -110,8 +110,10 @@ internal sealed partial class PackStore
             }
             File.Move(PartPath(name), FinalPath(name), true);
         }
-        catch (OperationCanceledException) when (idle.IsCancellationRequested && !token.IsCancellationRequested)
+        catch (Exception) when (idle.IsCancellationRequested)
         {
+            // Closing the response cuts a read off with whatever exception its stream throws.
+            if (token.IsCancellationRequested) { counters.Partial(received); throw new OperationCanceledException(token); }
             Failed(name, received);
             throw new TimeoutException("no data for " + IdleTimeout);
         }
