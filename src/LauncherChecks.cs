@@ -39,6 +39,9 @@ internal static class LauncherChecks
         Check("store prune", StorePrune);
         Check("store status", StoreStatus);
         Check("store lists", StoreLists);
+        Check("home news", HomeNews);
+        Check("home presence unknown", HomePresence);
+        Check("capture home", CaptureHome);
         Console.WriteLine($"{passed} passed, {failed} failed");
         try { Directory.Delete(Temp, true); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
@@ -399,6 +402,53 @@ internal static class LauncherChecks
         Is(Run(store.RefreshListsAsync(default)) && store.Current is null, "an invalid list clears");
         using var reloaded = new PackStore(store.Root, new Uri("http://127.0.0.1:1"));
         Is(reloaded.Current is null, "cleared cache");
+    }
+
+    private static IEnumerable<Control> All(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+    private static void HomeNews()
+    {
+        NewsCache.SaveImage("https://dalbelix.com/home.png", Png(40, 20, Color.Gold));
+        NewsCache.SaveImage("https://dalbelix.com/bad.png", Encoding.ASCII.GetBytes("not an image, but cached"));
+        using var window = new LauncherWindow(captureHome: true);
+        window.ShowFeed(NewsFeed.Parse(Feed(
+            new { tag = "소식", title = "첫 소식", text = "본문", image = "https://dalbelix.com/home.png" },
+            new { tag = "행사", title = "둘째 소식", url = "https://dalbelix.example/e", image = "https://dalbelix.com/bad.png" }), DateTime.UtcNow));
+        var texts = All(window).Select(c => c.Text).ToList();
+        Is(texts.Contains("첫 소식") && texts.Contains("둘째 소식") && texts.Contains("본문") && texts.Contains("소식"), "items shown");
+        Is(!texts.Contains(NewsFeed.Fallback.Items[0].Title), "the built-in feed stays");
+        var pictures = All(window).OfType<PictureBox>().Select(p => p.Image?.Width).ToList();
+        Is(pictures.SequenceEqual(new int?[] { 40, null }), "images: " + string.Join(",", pictures));
+        Is(All(window).OfType<InkButton>().Any(b => b.Look == Look.Link && b.Text == "둘째 소식"), "link item");
+    }
+
+    private static void HomePresence()
+    {
+        using var window = new LauncherWindow(captureHome: true);
+        window.ShowPresence(Json(new { channels = new[] { new { id = 1, online = false, players = 0, capacity = 10 } } }));
+        var texts = All(window).Select(c => c.Text).ToList();
+        Is(texts.Contains("접속 인원 확인 불가") && !texts.Any(t => t.Contains("0명")), "offline report: " + string.Join(" | ", texts));
+        window.ShowPresence(Json(new { channels = new[] { new { id = 2, online = true, players = 9, capacity = 10 } } }));
+        Is(All(window).Any(c => c.Text == "접속 중 9명"), "a good report");
+        window.ShowPresence(Encoding.UTF8.GetBytes("{\"channels\":"));
+        Is(All(window).Any(c => c.Text == "접속 인원 확인 불가"), "a broken report");
+    }
+
+    private static void CaptureHome()
+    {
+        int Capture(string path)
+        {
+            using var child = Process.Start(new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = false, ArgumentList = { "--capture-home", path } })!;
+            return child.WaitForExit(60_000) ? child.ExitCode : -1;
+        }
+        var file = Path.Combine(Temp, "home.png");
+        Is(Capture(file) == 0, "capture failed");
+        using var picture = new Bitmap(file);
+        var colours = new HashSet<int>();
+        for (int x = 0; x < picture.Width; x += 7) for (int y = 0; y < picture.Height; y += 7) colours.Add(picture.GetPixel(x, y).ToArgb());
+        Is(picture.Width == 1060 && picture.Height == 660 && colours.Count > 50, $"{picture.Width}x{picture.Height}, {colours.Count} colours");
+        Is(Capture(Path.Combine(Temp, "missing", "home.png")) != 0, "an unwritable path");
     }
 
     /// <summary>--pack-race-child ROOT NAME SEED SIZE DIEAFTER: downloads one pack from a

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Drawing.Drawing2D;
+using System.Text.Json;
 
 namespace SydeVan;
 
@@ -14,6 +16,26 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
     private readonly InkButton maximize = new(Look.Caption) { Glyph = "max" };
     private readonly InkButton close = new(Look.Close) { Glyph = "close" };
     private string? capturePath;
+    private readonly CancellationTokenSource lifetime = new();
+    private static readonly HttpClient Http = new(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(20) };
+
+    // 홈: 소식, 접속 인원, 커뮤니티, 설정, 게임 시작.
+    private readonly Preferences preferences = Preferences.Load();
+    private readonly Panel home = new() { BackColor = Color.Transparent };
+    private readonly InkLabel newsTitle = new() { Text = "소식", ForeColor = Ink.PaperInk };
+    private readonly List<Control> newsRows = [];
+    private readonly InkLabel presence = new() { Text = "접속 인원 확인 중", ForeColor = Ink.Text, Indent = 22 };
+    private readonly InkLabel presenceDetails = new() { ForeColor = Ink.Muted, Wrap = true };
+    private readonly InkCheck muted = new() { Text = "소리 끄기", ForeColor = Ink.Text };
+    private readonly InkCheck preventSleep = new() { Text = "게임 중 화면 꺼짐 막기", ForeColor = Ink.Text };
+    private readonly InkCheck prefetchPacks = new() { Text = "게임 자료 미리 받기", ForeColor = Ink.Text };
+    private readonly InkButton community = new(Look.Community) { Text = "커뮤니티" };
+    private readonly InkButton play = new(Look.Primary) { Text = "게임 시작", Glow = 10 };
+    private readonly InkLabel status = new() { ForeColor = Ink.Muted, Wrap = true };
+    private readonly System.Windows.Forms.Timer presenceTimer = new() { Interval = 60_000 };
+    private Color? presenceDot;
+    // 소식은 밝은 종이 위에 먹으로 쓴다.
+    private Rectangle paper;
 
     public LauncherWindow(bool captureHome)
     {
@@ -31,6 +53,132 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
         maximize.Click += (_, _) => WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized;
         close.Click += (_, _) => Close();
         Controls.AddRange([minimize, maximize, close]);
+
+        newsTitle.Font = Ink.Font(13f, FontStyle.Bold);
+        presence.Font = Ink.Font(12f, FontStyle.Bold);
+        presence.Dot = () => presenceDot;
+        play.Font = Ink.Font(15f, FontStyle.Bold);
+        community.Font = Ink.Font(11f, FontStyle.Bold);
+        muted.Checked = preferences.Muted;
+        preventSleep.Checked = preferences.PreventSleep;
+        prefetchPacks.Checked = preferences.PrefetchPacks;
+        muted.CheckedChanged += (_, _) => SavePreferences(() => preferences.Muted = muted.Checked);
+        preventSleep.CheckedChanged += (_, _) => SavePreferences(() => preferences.PreventSleep = preventSleep.Checked);
+        prefetchPacks.CheckedChanged += (_, _) => SavePreferences(() => preferences.PrefetchPacks = prefetchPacks.Checked);
+        community.Click += (_, _) => Open(Policy.CommunityUrl);
+        presenceTimer.Tick += async (_, _) => await RefreshPresence();
+        home.Controls.AddRange([newsTitle, presence, presenceDetails, muted, preventSleep, prefetchPacks, community, play, status]);
+        Controls.Add(home);
+        ShowFeed(NewsCache.LoadFeed(DateTime.UtcNow) ?? NewsFeed.Fallback);
+    }
+
+    // GET address, at most max bytes; null when the answer is not a success or is larger.
+    private async Task<byte[]?> Fetch(string address, long max)
+    {
+        using var response = await Http.GetAsync(address, HttpCompletionOption.ResponseHeadersRead, lifetime.Token);
+        if (!response.IsSuccessStatusCode || response.Content.Headers.ContentLength > max) return null;
+        using var body = await response.Content.ReadAsStreamAsync();
+        using var copy = new MemoryStream();
+        var buffer = new byte[81920];
+        int read;
+        while ((read = await body.ReadAsync(buffer, 0, buffer.Length, lifetime.Token)) > 0)
+        {
+            copy.Write(buffer, 0, read);
+            if (copy.Length > max) return null;
+        }
+        return copy.ToArray();
+    }
+
+    private static bool Offline(Exception e) => e is HttpRequestException or IOException or OperationCanceledException
+        or UnauthorizedAccessException or ObjectDisposedException;
+
+    private async Task RefreshNews()
+    {
+        try
+        {
+            var json = await Fetch(Policy.Address(NewsFeed.Address), NewsFeed.MaxJsonBytes);
+            if (json is null) return;
+            var feed = NewsFeed.Parse(json, DateTime.UtcNow);
+            NewsCache.SaveFeed(json);
+            ShowFeed(feed);
+            NewsCache.Prune(feed);
+        }
+        // 못 받았거나 형식이 틀린 소식은 보이던 것을 그대로 둔다.
+        catch (Exception e) when (Offline(e) || e is JsonException or FormatException or InvalidOperationException) { }
+    }
+
+    public void ShowFeed(NewsFeed feed)
+    {
+        foreach (var row in newsRows) { home.Controls.Remove(row); row.Dispose(); }
+        newsRows.Clear();
+        foreach (var item in feed.Items)
+        {
+            var tag = new InkLabel { Text = string.Join("  ·  ", new[] { item.Tag, item.Date }.Where(t => !string.IsNullOrEmpty(t))), ForeColor = Ink.Seal, Font = Ink.Font(9f) };
+            Control title = item.Url is { } url
+                ? new InkButton(Look.Link) { Text = item.Title }
+                : new InkLabel { Text = item.Title, ForeColor = Ink.PaperInk };
+            title.Font = Ink.Font(11.5f, FontStyle.Bold);
+            if (item.Url is { } link) title.Click += (_, _) => Open(link);
+            var text = new InkLabel { Text = item.Text, ForeColor = Ink.Ink2, Font = Ink.Font(9.5f) };
+            var picture = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent, Visible = false };
+            newsRows.AddRange([picture, tag, title, text]);
+            if (item.Image is { } image) _ = ShowImage(image, picture);
+        }
+        home.Controls.AddRange(newsRows.ToArray());
+        PerformLayout();
+    }
+
+    // 그림은 보관본을 먼저 쓰고, 없으면 받아 보관한다. Decode가 받아들인 것만 그린다.
+    private async Task ShowImage(string address, PictureBox picture)
+    {
+        var data = NewsCache.LoadImage(address);
+        if (data is null && !captureHome && NewsFeed.ImageAllowed(address))
+        {
+            try { data = await Fetch(address, NewsFeed.MaxImageBytes); }
+            catch (Exception e) when (Offline(e)) { return; }
+            if (data is not null) NewsCache.SaveImage(address, data);
+        }
+        if (data is null || picture.IsDisposed || NewsFeed.Decode(data) is not { } bitmap) return;
+        picture.Image = bitmap;
+        picture.Visible = true;
+        PerformLayout();
+    }
+
+    private async Task RefreshPresence()
+    {
+        byte[]? json;
+        try { json = await Fetch(Policy.Address(Policy.PresenceUrl), 64 * 1024); }
+        catch (Exception e) when (Offline(e)) { json = null; }
+        ShowPresence(json);
+    }
+
+    // 보고를 못 받았거나 받아들일 수 없으면 0명이 아니라 "확인 불가"다.
+    public void ShowPresence(byte[]? json)
+    {
+        Population? report = null;
+        try { if (json is not null) report = Population.Parse(JsonDocument.Parse(json).RootElement); }
+        catch (Exception e) when (e is JsonException or IOException or InvalidOperationException or FormatException or KeyNotFoundException) { }
+        presence.Text = report is null ? "접속 인원 확인 불가" : $"접속 중 {report.Players}명";
+        presenceDetails.Text = report?.Details ?? "잠시 뒤 다시 확인합니다.";
+        presenceDot = report is null ? Ink.Muted : report.Complete ? Ink.Jade : Ink.Gold;
+        presence.Invalidate();
+    }
+
+    private void SavePreferences(Action change)
+    {
+        change();
+        if (!preferences.Save()) Say("설정을 저장하지 못했습니다. 다시 바꾸면 한 번 더 저장합니다.");
+    }
+
+    private void Say(string text) => status.Text = text;
+
+    private void Open(string address)
+    {
+        try { Process.Start(new ProcessStartInfo(address) { UseShellExecute = true })?.Dispose(); }
+        catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or IOException)
+        {
+            Say("브라우저를 열지 못했습니다: " + address);
+        }
     }
 
     /// <summary>--capture-home FILE.png: the path the home is drawn into once shown.</summary>
@@ -47,6 +195,33 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
         close.SetBounds(ClientSize.Width - width, 0, width, height);
         maximize.SetBounds(close.Left - width, 0, width, height);
         minimize.SetBounds(maximize.Left - width, 0, width, height);
+        home.SetBounds(0, Band, ClientSize.Width, ClientSize.Height - Band);
+        int right = home.Width - 28, column = 340, side = right - column;
+        paper = new Rectangle(20, Band + 16, side - 56, home.Height - 36);
+        newsTitle.SetBounds(40, 26, 300, 30);
+        int y = 64, newsWidth = paper.Right - 20;
+        using var measure = CreateGraphics();
+        for (int i = 0; i + 3 < newsRows.Count; i += 4)
+        {
+            var picture = newsRows[i];
+            int x = 40;
+            if (picture is PictureBox { Image: not null }) { picture.SetBounds(x, y + 4, 112, 56); x += 124; }
+            newsRows[i + 1].SetBounds(x, y, newsWidth - x, 18);
+            // 링크 글자는 가운데에 그려지므로 글자 폭만큼만 잡는다.
+            var title = newsRows[i + 2];
+            var span = title is InkButton ? (int)Ink.Measure(measure, title.Text, title.Font) + 12 : newsWidth - x;
+            title.SetBounds(title is InkButton ? x - 6 : x, y + 18, Math.Min(span, newsWidth - x), 24);
+            newsRows[i + 3].SetBounds(x, y + 42, newsWidth - x, 20);
+            y += 68;
+        }
+        presence.SetBounds(side, 20, column, 28);
+        presenceDetails.SetBounds(side, 50, column, 44);
+        muted.SetBounds(side, 110, column, 28);
+        preventSleep.SetBounds(side, 140, column, 28);
+        prefetchPacks.SetBounds(side, 170, column, 28);
+        community.SetBounds(side, 216, column, 44);
+        status.SetBounds(side, 272, column, 60);
+        play.SetBounds(side - 10, home.Height - 118, column + 20, 92);
     }
 
     protected override void OnResize(EventArgs e)
@@ -59,7 +234,17 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
     protected override void OnShown(EventArgs e)
     {
         base.OnShown(e);
-        if (captureHome) Capture();
+        if (captureHome) { Capture(); return; }
+        _ = RefreshNews();
+        _ = RefreshPresence();
+        presenceTimer.Start();
+    }
+
+    protected override void OnFormClosed(FormClosedEventArgs e)
+    {
+        presenceTimer.Stop();
+        lifetime.Cancel();
+        base.OnFormClosed(e);
     }
 
     // 창을 제 크기 그대로 그림 파일에 그리고 닫는다. 못 쓰면 알리고 0이 아닌 값으로 끝낸다.
@@ -69,8 +254,9 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
         {
             if (string.IsNullOrWhiteSpace(capturePath)) throw new IOException("--capture-home 뒤에 저장할 파일 경로가 필요합니다.");
             using var picture = new Bitmap(ClientSize.Width, ClientSize.Height);
-            DrawToBitmap(picture, new Rectangle(Point.Empty, ClientSize));
-            picture.Save(capturePath, System.Drawing.Imaging.ImageFormat.Png);
+            using (var g = Graphics.FromImage(picture)) Draw(this, g, Point.Empty);
+            using var file = File.Create(capturePath);
+            picture.Save(file, System.Drawing.Imaging.ImageFormat.Png);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException
             or System.Runtime.InteropServices.ExternalException or NotSupportedException)
@@ -79,6 +265,19 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
             Environment.ExitCode = 1;
         }
         Close();
+    }
+
+    // Mono's DrawToBitmap leaves out the children, so each control is drawn on its own, back to front.
+    private static void Draw(Control control, Graphics g, Point at)
+    {
+        if (control.Width <= 0 || control.Height <= 0) return;
+        using (var own = new Bitmap(control.Width, control.Height))
+        {
+            control.DrawToBitmap(own, new Rectangle(Point.Empty, control.Size));
+            g.DrawImage(own, at);
+        }
+        foreach (var child in control.Controls.Cast<Control>().Where(c => c.Visible).Reverse())
+            Draw(child, g, new Point(at.X + child.Left, at.Y + child.Top));
     }
 
     public int HitTest(Point screen)
@@ -113,6 +312,14 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
             g.FillRectangle(bg, box);
         using (var band = new SolidBrush(Ink.A(Ink.Deep, 170)))
             g.FillRectangle(band, 0, 0, box.Width, Band);
+        if (home.Visible && paper.Width > 0)
+        {
+            using var sheet = new LinearGradientBrush(new Rectangle(paper.X, paper.Y - 1, paper.Width, paper.Height + 2),
+                Color.FromArgb(236, 227, 206), Color.FromArgb(222, 210, 184), 90f);
+            g.FillRectangle(sheet, paper);
+            using var rim = new Pen(Ink.A(Ink.Gold, 140));
+            g.DrawRectangle(rim, paper.X, paper.Y, paper.Width - 1, paper.Height - 1);
+        }
         var mark = g.Save();
         Ink.Smooth(g);
         Ink.Hairline(g, 1, box.Width - 1, Band - 1, Ink.A(Ink.Gold, 90));
