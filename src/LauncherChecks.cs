@@ -42,6 +42,8 @@ internal static class LauncherChecks
         Check("home news", HomeNews);
         Check("home presence unknown", HomePresence);
         Check("capture home", CaptureHome);
+        Check("game view", GameView);
+        Check("memory sample", () => Is(LauncherMemory.Sample(Run(Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, Path.Combine(Temp, "web")))).Total > 0, "no private bytes"));
         Console.WriteLine($"{passed} passed, {failed} failed");
         try { Directory.Delete(Temp, true); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
@@ -260,7 +262,18 @@ internal static class LauncherChecks
         foreach (var held in new[] { second, again }) { held!.Value.Mutex.ReleaseMutex(); held.Value.Mutex.Dispose(); }
     }
 
-    private static T Run<T>(Task<T> task) => task.GetAwaiter().GetResult();
+    // Pumps the window's messages while it waits, as Application.Run would.
+    private static T Run<T>(Task<T> task)
+    {
+        while (!task.IsCompleted) Pause();
+        return task.GetAwaiter().GetResult();
+    }
+
+    private static void Pause()
+    {
+        Application.DoEvents();
+        Thread.Sleep(5);
+    }
 
     private static DateTime clock;
 
@@ -449,6 +462,44 @@ internal static class LauncherChecks
         for (int x = 0; x < picture.Width; x += 7) for (int y = 0; y < picture.Height; y += 7) colours.Add(picture.GetPixel(x, y).ToArgb());
         Is(picture.Width == 1060 && picture.Height == 660 && colours.Count > 50, $"{picture.Width}x{picture.Height}, {colours.Count} colours");
         Is(Capture(Path.Combine(Temp, "missing", "home.png")) != 0, "an unwritable path");
+    }
+
+    private static byte[] Body(Microsoft.Web.WebView2.Core.CoreWebView2WebResourceResponse response)
+    {
+        using var copy = new MemoryStream();
+        response.Content!.CopyTo(copy);
+        return copy.ToArray();
+    }
+
+    private static void GameView()
+    {
+        Environment.SetEnvironmentVariable("SYDEVAN_ORIGIN", "http://127.0.0.1:1");
+        try
+        {
+            var (store, _, pack) = Store(12, 50_000, new FakeUpstream { ChunkBytes = 4096, DelayMs = 10 });
+            var body = PackTestData.Bytes(12, 50_000);
+            using var window = new LauncherWindow(captureHome: true, store);
+            var core = Run(window.OpenGame());
+            Is(core.Source == Policy.Game + "/play" && PackSignals.Playing(), "game page and playing signal");
+            core.Navigate("https://evil.example/");
+            Is(core.Source == Policy.Game + "/play", "navigation off the allowed origins");
+            var packs = Policy.Game + "/play/p/";
+            var sending = core.SendAsync(packs + pack.Name);
+            bool loading = false;
+            while (!sending.IsCompleted) { loading |= PackSignals.Loading(); Pause(); }
+            var whole = Run(sending);
+            Is(loading && whole.StatusCode == 200 && Body(whole).SequenceEqual(body), "pack served from the store");
+            for (int i = 0; i < 400 && PackSignals.Loading(); i++) Pause();
+            Is(!PackSignals.Loading(), "loading signal left on");
+            var part = Run(core.SendAsync(packs + pack.Name, headers: "Range: bytes=100-199"));
+            Is(part.StatusCode == 206 && Body(part).SequenceEqual(body.Skip(100).Take(100)), "range");
+            Is(Encoding.UTF8.GetString(Body(Run(core.SendAsync(packs + ".gate/" + pack.Name)))) == "{\"ready\":true,\"bytes\":50000}", "gate ready");
+            var missing = PackTestData.Name("missing", [9]);
+            Is(Encoding.UTF8.GetString(Body(Run(core.SendAsync(packs + ".gate/" + missing)))) == "{\"ready\":false}", "gate not ready");
+            Throws<HttpRequestException>(() => Run(core.SendAsync("http://127.0.0.2:1/play/p/" + pack.Name)), "another origin");
+            Throws<HttpRequestException>(() => Run(core.SendAsync(packs + pack.Name + "?v=2")), "a query");
+        }
+        finally { Environment.SetEnvironmentVariable("SYDEVAN_ORIGIN", null); }
     }
 
     /// <summary>--pack-race-child ROOT NAME SEED SIZE DIEAFTER: downloads one pack from a

@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
+using System.Runtime.InteropServices;
 using System.Text.Json;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 
 namespace SydeVan;
 
@@ -37,9 +40,25 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
     // 소식은 밝은 종이 위에 먹으로 쓴다.
     private Rectangle paper;
 
-    public LauncherWindow(bool captureHome)
+    // 게임 화면: 내장 브라우저, 홈으로 돌아가는 버튼, 메모리 표시.
+    private PackStore? store;
+    private WebView2? view;
+    private CoreWebView2Environment? environment;
+    private readonly InkButton back = new(Look.Ghost) { Text = "홈으로", Visible = false };
+    private readonly InkLabel memory = new() { ForeColor = Ink.Muted, Align = StringAlignment.Far, Visible = false };
+    private readonly System.Windows.Forms.Timer memoryTimer = new() { Interval = 3000 };
+    // PackSignals reads these: a game is loading packs, a game is open.
+    private readonly EventWaitHandle loadingSignal = new(false, EventResetMode.ManualReset, PackSignals.Name("loading", Program.Slot));
+    private readonly EventWaitHandle playingSignal = new(false, EventResetMode.ManualReset, PackSignals.Name("playing", Program.Slot));
+
+    [DllImport("kernel32.dll")]
+    private static extern uint SetThreadExecutionState(uint flags);
+    private const uint Continuous = 0x8000_0000, SystemRequired = 0x1, DisplayRequired = 0x2;
+
+    public LauncherWindow(bool captureHome, PackStore? store = null)
     {
         this.captureHome = captureHome;
+        this.store = store;
         Text = "calvotra";
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.CenterScreen;
@@ -62,14 +81,92 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
         muted.Checked = preferences.Muted;
         preventSleep.Checked = preferences.PreventSleep;
         prefetchPacks.Checked = preferences.PrefetchPacks;
-        muted.CheckedChanged += (_, _) => SavePreferences(() => preferences.Muted = muted.Checked);
-        preventSleep.CheckedChanged += (_, _) => SavePreferences(() => preferences.PreventSleep = preventSleep.Checked);
+        muted.CheckedChanged += (_, _) => SavePreferences(() =>
+        {
+            preferences.Muted = muted.Checked;
+            if (view?.CoreWebView2 is { } core) core.IsMuted = muted.Checked;
+        });
+        preventSleep.CheckedChanged += (_, _) => SavePreferences(() =>
+        {
+            preferences.PreventSleep = preventSleep.Checked;
+            KeepAwake();
+        });
         prefetchPacks.CheckedChanged += (_, _) => SavePreferences(() => preferences.PrefetchPacks = prefetchPacks.Checked);
         community.Click += (_, _) => Open(Policy.CommunityUrl);
         presenceTimer.Tick += async (_, _) => await RefreshPresence();
+        play.Click += async (_, _) =>
+        {
+            try { await OpenGame(); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException)
+            {
+                CloseGame();
+                Say("게임 화면을 열지 못했습니다. 잠시 뒤 다시 시도해 주세요.");
+            }
+        };
+        back.Click += (_, _) => CloseGame();
+        memoryTimer.Tick += (_, _) => ShowMemory();
+        memory.Font = Ink.Font(10f);
+        Controls.AddRange([back, memory]);
         home.Controls.AddRange([newsTitle, presence, presenceDetails, muted, preventSleep, prefetchPacks, community, play, status]);
         Controls.Add(home);
         ShowFeed(NewsCache.LoadFeed(DateTime.UtcNow) ?? NewsFeed.Fallback);
+    }
+
+    private PackStore Store => store ??= PackStore.ForLauncher();
+
+    // 게임 화면을 연다: 브라우저 환경, 팩 연결, 그 다음에 /play.
+    internal async Task<CoreWebView2> OpenGame()
+    {
+        home.Visible = false;
+        environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Preferences.DirectoryPath, Program.BrowserFolder));
+        view = new WebView2 { ForeColor = Ink.Muted };
+        Controls.Add(view);
+        PerformLayout();
+        await view.EnsureCoreWebView2Async(environment);
+        var core = view.CoreWebView2!;
+        core.NavigationStarting += (_, e) => e.Cancel = !Policy.Allowed(e.Uri);
+        core.IsMuted = preferences.Muted;
+        var hooks = await PackHooks.Attach(core, environment, Store, Policy.Game, lifetime.Token);
+        hooks.Changed += () => Signal(loadingSignal, hooks.Active > 0);
+        Signal(playingSignal, true);
+        KeepAwake();
+        back.Visible = memory.Visible = true;
+        ShowMemory();
+        memoryTimer.Start();
+        core.Navigate(Policy.Game + "/play");
+        return core;
+    }
+
+    private void CloseGame()
+    {
+        memoryTimer.Stop();
+        back.Visible = memory.Visible = false;
+        view?.Dispose();
+        view = null;
+        environment = null;
+        Signal(playingSignal, false);
+        Signal(loadingSignal, false);
+        KeepAwake();
+        home.Visible = true;
+        Invalidate();
+    }
+
+    private static void Signal(EventWaitHandle signal, bool on)
+    {
+        if (on) signal.Set(); else signal.Reset();
+        PackSignals.Invalidate();
+    }
+
+    // 게임 화면이 열려 있고 설정이 켜져 있는 동안만 시스템과 화면을 깨워 둔다.
+    private void KeepAwake() =>
+        SetThreadExecutionState(view is not null && preferences.PreventSleep ? Continuous | SystemRequired | DisplayRequired : Continuous);
+
+    private void ShowMemory()
+    {
+        if (environment is null) return;
+        var total = LauncherMemory.Sample(environment).Total;
+        memory.Text = "메모리 " + LauncherMemory.Gb(total);
+        memory.ForeColor = total >= LauncherMemory.Danger ? Ink.Seal : total >= LauncherMemory.Warn ? Ink.GoldBright : Ink.Muted;
     }
 
     // GET address, at most max bytes; null when the answer is not a success or is larger.
@@ -196,6 +293,9 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
         maximize.SetBounds(close.Left - width, 0, width, height);
         minimize.SetBounds(maximize.Left - width, 0, width, height);
         home.SetBounds(0, Band, ClientSize.Width, ClientSize.Height - Band);
+        view?.SetBounds(1, Band, ClientSize.Width - 2, ClientSize.Height - Band - 1);
+        back.SetBounds(minimize.Left - 124, 9, 108, 34);
+        memory.SetBounds(back.Left - 172, 9, 160, 34);
         int right = home.Width - 28, column = 340, side = right - column;
         paper = new Rectangle(20, Band + 16, side - 56, home.Height - 36);
         newsTitle.SetBounds(40, 26, 300, 30);
@@ -243,7 +343,11 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
         presenceTimer.Stop();
+        if (view is not null) CloseGame();
         lifetime.Cancel();
+        store?.Dispose();
+        loadingSignal.Dispose();
+        playingSignal.Dispose();
         base.OnFormClosed(e);
     }
 
