@@ -43,6 +43,11 @@ internal static class LauncherChecks
         Check("home presence unknown", HomePresence);
         Check("capture home", CaptureHome);
         Check("game view", GameView);
+        Check("release signature", ReleaseSignature);
+        Check("update download", UpdateDownload);
+        Check("update extract", UpdateExtract);
+        Check("update apply and cleanup", UpdateApply);
+        Check("after update", AfterUpdate);
         Check("memory sample", () => Is(LauncherMemory.Sample(Run(Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, Path.Combine(Temp, "web")))).Total > 0, "no private bytes"));
         Console.WriteLine($"{passed} passed, {failed} failed");
         try { Directory.Delete(Temp, true); }
@@ -500,6 +505,98 @@ internal static class LauncherChecks
             Throws<HttpRequestException>(() => Run(core.SendAsync(packs + pack.Name + "?v=2")), "a query");
         }
         finally { Environment.SetEnvironmentVariable("SYDEVAN_ORIGIN", null); }
+    }
+
+    private static void ReleaseSignature()
+    {
+        var generator = new Org.BouncyCastle.Crypto.Generators.ECKeyPairGenerator();
+        generator.Init(new Org.BouncyCastle.Crypto.Parameters.ECKeyGenerationParameters(
+            Org.BouncyCastle.Asn1.Sec.SecObjectIdentifiers.SecP256r1, new Org.BouncyCastle.Security.SecureRandom()));
+        var pair = generator.GenerateKeyPair();
+        var key = Convert.ToBase64String(Org.BouncyCastle.X509.SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(pair.Public).GetDerEncoded());
+        var sha = new string('b', 64);
+        var signer = Org.BouncyCastle.Security.SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+        signer.Init(true, pair.Private);
+        var message = LauncherUpdate.Message("0.3.0", 2_000_000, sha);
+        signer.BlockUpdate(message, 0, message.Length);
+        var release = LauncherRelease.Parse(Element(Release(sha: sha, signature: signer.GenerateSignature())));
+        Is(release.Signed(key), "a signed release");
+        Is(!(release with { Version = "0.3.1" }).Signed(key) && !(release with { Bytes = 2_000_001 }).Signed(key)
+            && !(release with { Sha256 = new string('c', 64) }).Signed(key), "a changed field");
+        Is(!release.Signed(), "the launcher's own key");
+    }
+
+    private static void UpdateDownload()
+    {
+        var body = PackTestData.Bytes(20, 300_000);
+        var upstream = new FakeUpstream();
+        var release = LauncherRelease.Parse(Element(Release())) with { Bytes = body.Length, Sha256 = PackTestData.Sha(body) };
+        upstream.PutPath(release.Download.AbsolutePath, body);
+        var folder = Path.Combine(Temp, "update");
+        var zip = Run(LauncherUpdate.Download(release, folder, null, default, upstream));
+        Is(File.ReadAllBytes(zip).SequenceEqual(body), "downloaded bytes");
+        foreach (var wrong in new[] { release with { Bytes = body.Length - 1 }, release with { Sha256 = new string('0', 64) } })
+        {
+            Throws<InvalidDataException>(() => Run(LauncherUpdate.Download(wrong, folder, null, default, upstream)), "a wrong size or hash");
+            Is(!File.Exists(zip), "the refused file stays");
+        }
+    }
+
+    private static string Zip(params (string Name, byte[] Body)[] entries)
+    {
+        var path = Path.Combine(Temp, "release-" + Guid.NewGuid().ToString("N") + ".zip");
+        using var archive = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create);
+        foreach (var (name, body) in entries)
+            using (var stream = archive.CreateEntry(name).Open()) stream.Write(body, 0, body.Length);
+        return path;
+    }
+
+    private static void UpdateExtract()
+    {
+        var exe = (LauncherUpdate.PackagedExe, File.ReadAllBytes(Application.ExecutablePath));
+        var loader = (LauncherUpdate.LoaderName, new byte[] { 1, 2, 3 });
+        var folder = Path.Combine(Temp, "staged");
+        var staged = LauncherUpdate.Extract(Zip(exe, loader, (LauncherUpdate.ReadmeName, [4])), folder, Policy.Version);
+        Is(File.ReadAllBytes(staged.Loader).Length == 3 && File.Exists(staged.Exe) && File.ReadAllBytes(staged.Readme).Length == 1, "staged files");
+        Throws<InvalidDataException>(() => LauncherUpdate.Extract(Zip(exe, loader, ("other.dll", [1])), folder, Policy.Version), "an unknown entry");
+        Throws<InvalidDataException>(() => LauncherUpdate.Extract(Zip(exe, loader, (LauncherUpdate.ReadmeName, new byte[70_000])), folder, Policy.Version), "an oversized entry");
+        Throws<InvalidDataException>(() => LauncherUpdate.Extract(Zip(loader), folder, Policy.Version), "no exe");
+        Throws<InvalidDataException>(() => LauncherUpdate.Extract(Zip(exe, loader), folder, "0.3.0"), "another version");
+    }
+
+    private static void UpdateApply()
+    {
+        var folder = Path.Combine(Temp, "install");
+        var staging = Path.Combine(Temp, "new");
+        Directory.CreateDirectory(folder);
+        Directory.CreateDirectory(staging);
+        var exe = Path.Combine(folder, LauncherUpdate.PackagedExe);
+        var loader = Path.Combine(folder, LauncherUpdate.LoaderName);
+        var staged = new StagedLauncher(Path.Combine(staging, "e"), Path.Combine(staging, "l"), null!);
+        File.WriteAllText(staged.Exe, "new exe");
+        File.WriteAllText(staged.Loader, "new loader");
+        File.WriteAllText(exe, "old exe");
+        File.WriteAllText(loader, "old loader");
+        // A folder where the exe's backup goes makes the second move fail.
+        Directory.CreateDirectory(exe + ".1.old");
+        Throws<IOException>(() => LauncherUpdate.Apply(staged, exe, ".1"), "a failed move");
+        Is(File.ReadAllText(exe) == "old exe" && File.ReadAllText(loader) == "old loader" && Directory.GetFiles(folder).Length == 2, "rolled back");
+        LauncherUpdate.Apply(staged, exe, ".2");
+        Is(File.ReadAllText(exe) == "new exe" && File.ReadAllText(loader) == "new loader", "replaced");
+        Directory.CreateDirectory(LauncherUpdate.Staging);
+        LauncherUpdate.Cleanup(exe);
+        Is(Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n).SequenceEqual([LauncherUpdate.PackagedExe, LauncherUpdate.LoaderName])
+            && !Directory.Exists(LauncherUpdate.Staging), "cleaned: " + string.Join(", ", Directory.GetFiles(folder)));
+    }
+
+    private static void AfterUpdate()
+    {
+        using var gone = Process.Start(new ProcessStartInfo("/bin/true") { UseShellExecute = false })!;
+        gone.WaitForExit();
+        using var ready = new EventWaitHandle(false, EventResetMode.ManualReset, LauncherUpdate.ReadySignal(gone.Id));
+        Is(LauncherUpdate.AfterUpdate(["--after-update", gone.Id.ToString()]) && ready.WaitOne(0), "the old launcher signalled");
+        using var own = new EventWaitHandle(false, EventResetMode.ManualReset, LauncherUpdate.ReadySignal(Environment.ProcessId));
+        Is(!LauncherUpdate.AfterUpdate(["--after-update", Environment.ProcessId.ToString()]) && !own.WaitOne(0), "its own id");
     }
 
     /// <summary>--pack-race-child ROOT NAME SEED SIZE DIEAFTER: downloads one pack from a

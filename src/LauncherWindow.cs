@@ -110,6 +110,57 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
         home.Controls.AddRange([newsTitle, presence, presenceDetails, muted, preventSleep, prefetchPacks, community, play, status]);
         Controls.Add(home);
         ShowFeed(NewsCache.LoadFeed(DateTime.UtcNow) ?? NewsFeed.Fallback);
+        if (Program.Updated) Say($"접속기를 {Policy.Version} 버전으로 바꿨습니다.");
+    }
+
+    // 서명이 맞는 새 접속기만 설치한다. 그 밖의 답이나 실패는 조용히 지금 접속기로 계속한다.
+    private async Task CheckForUpdate()
+    {
+        LauncherRelease release;
+        try
+        {
+            var json = await Fetch(Policy.Address(Policy.ReleaseUrl), 64 * 1024);
+            if (json is null) return;
+            using var document = JsonDocument.Parse(json);
+            release = LauncherRelease.Parse(document.RootElement);
+            if (!Policy.Newer(release.Version) || !release.Signed()) return;
+        }
+        catch (Exception e) when (Offline(e) || e is JsonException or FormatException or InvalidOperationException
+            or KeyNotFoundException or System.Security.Cryptography.CryptographicException) { return; }
+        var exe = Application.ExecutablePath;
+        if (LauncherUpdate.Writable(Path.GetDirectoryName(exe)!)) await Install(release, exe);
+    }
+
+    private async Task Install(LauncherRelease release, string exe)
+    {
+        var dialog = new InkDialog("접속기 업데이트", new Size(460, 230), 1f);
+        var about = new InkLabel { Text = $"새 접속기 {release.Version}을 받아 설치합니다.\n{release.Note}", ForeColor = Ink.Text, Wrap = true, Bounds = new(24, dialog.Header + 16, 412, 78) };
+        var progress = new InkLabel { Text = "받는 중 0%", ForeColor = Ink.GoldLight, Wrap = true, Bounds = new(24, dialog.Header + 100, 412, 40) };
+        var done = new InkButton(Look.Ghost) { Text = "닫기", Visible = false, Bounds = new(336, 230 - 50, 100, 34) };
+        // A modeless dialog disposes itself when closed.
+        done.Click += (_, _) => dialog.Close();
+        dialog.Font = Ink.Font(10f);
+        dialog.Controls.AddRange([about, progress, done]);
+        dialog.Show(this);
+        try
+        {
+            var zip = await LauncherUpdate.Download(release, Path.Combine(LauncherUpdate.Staging, "download"),
+                new Progress<int>(percent => progress.Text = $"받는 중 {percent}%"), lifetime.Token);
+            progress.Text = "설치하는 중";
+            var staged = await Task.Run(() => LauncherUpdate.Extract(zip, Path.Combine(LauncherUpdate.Staging, release.Version), release.Version));
+            using var ready = new EventWaitHandle(false, EventResetMode.ManualReset, LauncherUpdate.ReadySignal(Environment.ProcessId));
+            LauncherUpdate.Apply(staged, exe, "." + DateTime.UtcNow.Ticks);
+            using (LauncherUpdate.Restart(exe))
+                if (!await Task.Run(() => ready.WaitOne(TimeSpan.FromSeconds(30))))
+                    throw new TimeoutException("새 접속기가 답하지 않았습니다.");
+            Close();
+        }
+        catch (Exception e) when (e is IOException or InvalidDataException or HttpRequestException or UnauthorizedAccessException
+            or TimeoutException or OperationCanceledException or System.ComponentModel.Win32Exception or FormatException)
+        {
+            progress.Text = "업데이트하지 못했습니다. 지금 접속기로 계속합니다. (" + e.Message + ")";
+            done.Visible = true;
+        }
     }
 
     private PackStore Store => store ??= PackStore.ForLauncher();
@@ -337,6 +388,7 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
         if (captureHome) { Capture(); return; }
         _ = RefreshNews();
         _ = RefreshPresence();
+        _ = CheckForUpdate();
         presenceTimer.Start();
     }
 
