@@ -48,6 +48,9 @@ internal static class LauncherChecks
         Check("update extract", UpdateExtract);
         Check("update apply and cleanup", UpdateApply);
         Check("after update", AfterUpdate);
+        Check("prefetch", PrefetchStores);
+        Check("prefetch waits for loading", PrefetchWaitsForLoading);
+        Check("prefetch lock held", PrefetchLockHeld);
         Check("memory sample", () => Is(LauncherMemory.Sample(Run(Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, Path.Combine(Temp, "web")))).Total > 0, "no private bytes"));
         Console.WriteLine($"{passed} passed, {failed} failed");
         try { Directory.Delete(Temp, true); }
@@ -597,6 +600,51 @@ internal static class LauncherChecks
         Is(LauncherUpdate.AfterUpdate(["--after-update", gone.Id.ToString()]) && ready.WaitOne(0), "the old launcher signalled");
         using var own = new EventWaitHandle(false, EventResetMode.ManualReset, LauncherUpdate.ReadySignal(Environment.ProcessId));
         Is(!LauncherUpdate.AfterUpdate(["--after-update", Environment.ProcessId.ToString()]) && !own.WaitOne(0), "its own id");
+    }
+
+    // A window over a store whose origin lists two packs.
+    private static (LauncherWindow window, PackStore store, FakeUpstream upstream) Prefetching(int seed)
+    {
+        var (store, upstream, first) = Store(seed, 40_000);
+        var second = PackTestData.Entry("more" + seed, PackTestData.Bytes(seed + 1, 30_000), "later");
+        upstream.Put(second.Name, PackTestData.Bytes(seed + 1, 30_000));
+        upstream.PutPath("/play/packs.json", new PackList("r2", [first, second]).ToJson());
+        return (new LauncherWindow(captureHome: true, store), store, upstream);
+    }
+
+    private static void PrefetchStores()
+    {
+        var (window, store, upstream) = Prefetching(30);
+        using (window)
+        {
+            Is(Run(window.Prefetch(default)) == 2 && store.Current!.Packs.All(p => Holds(store, p)), "packs stored");
+            Is(store.ReadStatus().Prefetched == 2 && File.ReadAllText(store.StatusPath).Contains("\"prefetched\": 2"), "prefetched count");
+            Is(Run(window.Prefetch(default)) == 0 && upstream.Count("/play/p/") == 2, "a second run");
+        }
+    }
+
+    private static void PrefetchWaitsForLoading()
+    {
+        var (window, store, upstream) = Prefetching(32);
+        using (window)
+        using (var loading = new EventWaitHandle(true, EventResetMode.ManualReset, PackSignals.Name("loading", 2)))
+        {
+            PackSignals.Invalidate();
+            var running = window.Prefetch(default);
+            for (int i = 0; i < 100; i++) Pause();
+            Is(!running.IsCompleted && upstream.Count("/play/p/") == 0, "downloaded while a game loads");
+            loading.Reset();
+            PackSignals.Invalidate();
+            Is(Run(running) == 2 && upstream.Count("/play/p/") == 2, "after loading");
+        }
+    }
+
+    private static void PrefetchLockHeld()
+    {
+        var (window, store, upstream) = Prefetching(34);
+        using (window)
+        using (PackLock.TryTake(store.PrefetchLockPath))
+            Is(Run(window.Prefetch(default)) == 0 && upstream.Count("/play/p/") == 0, "downloaded under another holder's lock");
     }
 
     /// <summary>--pack-race-child ROOT NAME SEED SIZE DIEAFTER: downloads one pack from a

@@ -51,6 +51,13 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
     private readonly EventWaitHandle loadingSignal = new(false, EventResetMode.ManualReset, PackSignals.Name("loading", Program.Slot));
     private readonly EventWaitHandle playingSignal = new(false, EventResetMode.ManualReset, PackSignals.Name("playing", Program.Slot));
 
+    // 게임 자료 미리 받기: 창이 떠 있는 동안 뒤에서.
+    private readonly InkLabel prefetchProgress = new() { ForeColor = Ink.Muted, Wrap = true };
+    private CancellationTokenSource? prefetching;
+    private Task prefetch = Task.CompletedTask;
+    // A running game keeps the prefetch to this many bytes a second.
+    private const long PlayingRate = 1L << 20;
+
     [DllImport("kernel32.dll")]
     private static extern uint SetThreadExecutionState(uint flags);
     private const uint Continuous = 0x8000_0000, SystemRequired = 0x1, DisplayRequired = 0x2;
@@ -91,7 +98,11 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
             preferences.PreventSleep = preventSleep.Checked;
             KeepAwake();
         });
-        prefetchPacks.CheckedChanged += (_, _) => SavePreferences(() => preferences.PrefetchPacks = prefetchPacks.Checked);
+        prefetchPacks.CheckedChanged += (_, _) => SavePreferences(() =>
+        {
+            preferences.PrefetchPacks = prefetchPacks.Checked;
+            StartPrefetch();
+        });
         community.Click += (_, _) => Open(Policy.CommunityUrl);
         presenceTimer.Tick += async (_, _) => await RefreshPresence();
         play.Click += async (_, _) =>
@@ -107,7 +118,7 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
         memoryTimer.Tick += (_, _) => ShowMemory();
         memory.Font = Ink.Font(10f);
         Controls.AddRange([back, memory]);
-        home.Controls.AddRange([newsTitle, presence, presenceDetails, muted, preventSleep, prefetchPacks, community, play, status]);
+        home.Controls.AddRange([newsTitle, presence, presenceDetails, muted, preventSleep, prefetchPacks, community, play, status, prefetchProgress]);
         Controls.Add(home);
         ShowFeed(NewsCache.LoadFeed(DateTime.UtcNow) ?? NewsFeed.Fallback);
         if (Program.Updated) Say($"접속기를 {Policy.Version} 버전으로 바꿨습니다.");
@@ -164,6 +175,70 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
     }
 
     private PackStore Store => store ??= PackStore.ForLauncher();
+
+    // Turning the toggle off cancels the run; turning it on starts a new one.
+    private void StartPrefetch()
+    {
+        prefetching?.Cancel();
+        prefetching = preferences.PrefetchPacks ? CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token) : null;
+        if (prefetching is { } run) prefetch = Task.Run(() => Prefetch(run.Token));
+        else ShowPrefetch("");
+    }
+
+    /// <summary>Refreshes the lists, then, holding the prefetch lock, stores the queue's packs one
+    /// by one; a failed pack does not stop the queue. The number of packs stored.</summary>
+    internal async Task<int> Prefetch(CancellationToken token)
+    {
+        var packs = Store;
+        int stored = 0;
+        try
+        {
+            await packs.RefreshListsAsync(token).ConfigureAwait(false);
+            // Another launcher that holds the lock is already prefetching.
+            using var gate = PackLock.TryTake(packs.PrefetchLockPath);
+            if (gate is null) return 0;
+            var queue = packs.PrefetchQueue();
+            foreach (var (entry, _) in queue)
+            {
+                if (!packs.HasRoom(entry.Bytes)) break;
+                var options = new PackDownload
+                {
+                    Pause = PackSignals.Loading,
+                    RateCap = () => PackSignals.Playing() ? PlayingRate : null,
+                    Progress = new Progress<long>(bytes =>
+                        ShowPrefetch($"게임 자료 미리 받는 중 {stored + 1}/{queue.Count} · {bytes * 100 / entry.Bytes}%")),
+                };
+                while (true)
+                {
+                    // 게임이 자료를 불러오는 동안에는 기다렸다가 이어 받는다.
+                    while (PackSignals.Loading()) await Task.Delay(250, token).ConfigureAwait(false);
+                    try
+                    {
+                        if (await packs.DownloadAsync(entry.Name, options, token).ConfigureAwait(false)) { packs.CountPrefetched(); stored++; }
+                        break;
+                    }
+                    catch (OperationCanceledException) when (!token.IsCancellationRequested) { }
+                    catch (Exception e) when (PackStore.IsFailure(e) && !token.IsCancellationRequested) { break; }
+                }
+            }
+            packs.Prune();
+            packs.FlushStatus(true);
+            ShowPrefetch(queue.Count == 0 ? "게임 자료가 모두 준비되어 있습니다." : $"게임 자료 {stored}/{queue.Count}개를 미리 받아 두었습니다.");
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { }
+        return stored;
+    }
+
+    private void ShowPrefetch(string text)
+    {
+        try
+        {
+            if (IsHandleCreated && InvokeRequired) BeginInvoke(new Action(() => prefetchProgress.Text = text));
+            else if (!IsDisposed) prefetchProgress.Text = text;
+        }
+        // The window closed while the prefetch was still reporting.
+        catch (Exception e) when (e is InvalidOperationException or ObjectDisposedException) { }
+    }
 
     // 게임 화면을 연다: 브라우저 환경, 팩 연결, 그 다음에 /play.
     internal async Task<CoreWebView2> OpenGame()
@@ -372,6 +447,7 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
         prefetchPacks.SetBounds(side, 170, column, 28);
         community.SetBounds(side, 216, column, 44);
         status.SetBounds(side, 272, column, 60);
+        prefetchProgress.SetBounds(side, home.Height - 160, column, 36);
         play.SetBounds(side - 10, home.Height - 118, column + 20, 92);
     }
 
@@ -389,6 +465,7 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
         _ = RefreshNews();
         _ = RefreshPresence();
         _ = CheckForUpdate();
+        StartPrefetch();
         presenceTimer.Start();
     }
 
@@ -397,6 +474,9 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
         presenceTimer.Stop();
         if (view is not null) CloseGame();
         lifetime.Cancel();
+        // The prefetch runs off this thread, so waiting for it here cannot block it.
+        try { prefetch.Wait(TimeSpan.FromSeconds(10)); }
+        catch (AggregateException) { }
         store?.Dispose();
         loadingSignal.Dispose();
         playingSignal.Dispose();
