@@ -11,8 +11,8 @@ namespace SydeVan;
 internal sealed class LauncherWindow : Form, IChrome, IBackdrop
 {
     private const int Band = 52, Edge = 6;
-    private const int Client = 1, Caption = 2, Left_ = 10, Right_ = 11, Top_ = 12, TopLeft = 13, TopRight = 14,
-        Bottom_ = 15, BottomLeft = 16, BottomRight = 17;
+    private const int HtClient = 1, HtCaption = 2, HtLeft = 10, HtRight = 11, HtTop = 12, HtTopLeft = 13, HtTopRight = 14,
+        HtBottom = 15, HtBottomLeft = 16, HtBottomRight = 17;
 
     private readonly bool captureHome;
     private readonly InkButton minimize = new(Look.Caption) { Glyph = "min" };
@@ -337,7 +337,7 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
         foreach (var item in feed.Items)
         {
             var tag = new InkLabel { Text = string.Join("  ·  ", new[] { item.Tag, item.Date }.Where(t => !string.IsNullOrEmpty(t))), ForeColor = Ink.Seal, Font = Ink.Font(9f) };
-            Control title = item.Url is { } url
+            Control title = item.Url is not null
                 ? new InkButton(Look.Link) { Text = item.Title }
                 : new InkLabel { Text = item.Title, ForeColor = Ink.PaperInk };
             title.Font = Ink.Font(11.5f, FontStyle.Bold);
@@ -523,12 +523,12 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
         {
             bool left = at.X < Edge, right = at.X >= ClientSize.Width - Edge;
             bool top = at.Y < Edge, bottom = at.Y >= ClientSize.Height - Edge;
-            if (top) return left ? TopLeft : right ? TopRight : Top_;
-            if (bottom) return left ? BottomLeft : right ? BottomRight : Bottom_;
-            if (left) return Left_;
-            if (right) return Right_;
+            if (top) return left ? HtTopLeft : right ? HtTopRight : HtTop;
+            if (bottom) return left ? HtBottomLeft : right ? HtBottomRight : HtBottom;
+            if (left) return HtLeft;
+            if (right) return HtRight;
         }
-        return at.Y < Band ? Caption : Client;
+        return at.Y < Band ? HtCaption : HtClient;
     }
 
     protected override void WndProc(ref Message m)
