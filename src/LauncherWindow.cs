@@ -104,7 +104,7 @@ internal sealed class LauncherWindow : Form, IChrome, IBackdrop
             StartPrefetch();
         });
         community.Click += (_, _) => Open(Policy.CommunityUrl);
-        presenceTimer.Tick += async (_, _) => await RefreshPresence();
+        presenceTimer.Tick += async (_, _) => { if (home.Visible) await RefreshPresence(); };
         play.Click += async (_, _) =>
         {
             try { await OpenGame(); }
