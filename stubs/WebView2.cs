@@ -57,7 +57,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2HttpHeaders
     {
-        private readonly List<KeyValuePair<string, string>> items = [];
+        internal readonly List<KeyValuePair<string, string>> items = [];
 
         internal CoreWebView2HttpHeaders(string text)
         {
@@ -160,9 +160,8 @@ namespace Microsoft.Web.WebView2.Core
                 if (args.Response is { } answered) return answered;
             }
             using var request = new HttpRequestMessage(new HttpMethod(method), uri);
-            foreach (var line in headers.Split('\n'))
-                if (line.IndexOf(':') is > 0 and var colon)
-                    request.Headers.TryAddWithoutValidation(line[..colon].Trim(), line[(colon + 1)..].Trim());
+            foreach (var header in new CoreWebView2HttpHeaders(headers).items)
+                request.Headers.TryAddWithoutValidation(header.Key, header.Value);
             using var response = await Network.SendAsync(request).ConfigureAwait(false);
             var body = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
             return new(new MemoryStream(body, false), (int)response.StatusCode, response.ReasonPhrase ?? "",
