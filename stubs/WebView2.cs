@@ -218,7 +218,6 @@ namespace Microsoft.Web.WebView2.Core
         private readonly BlockingCollection<Action> work = new();
         private readonly CancellationTokenSource stop = new();
         private readonly Dictionary<JsValue, JsValue> unhandled = [];
-        private readonly Dictionary<string, ObjectInstance> elements = [];
         private readonly Dictionary<string, string> texts = [];
         private Engine engine = null!;
         // Requests sent and not yet answered.
@@ -319,20 +318,18 @@ namespace Microsoft.Web.WebView2.Core
             return promise;
         });
 
-        private JsValue Element(string id)
+        // An element whose textContent can be set; the control shows what is set.
+        private JsObject Element(string id)
         {
-            if (elements.TryGetValue(id, out var known)) return known;
             var element = new JsObject(engine);
-            element.Set("id", id);
-            element.DefineOwnProperty("textContent", new GetSetPropertyDescriptor(
-                new ClrFunction(engine, "get textContent", (_, _) => texts.TryGetValue(id, out var text) ? text : ""),
+            element.DefineOwnProperty("textContent", new GetSetPropertyDescriptor(null,
                 new ClrFunction(engine, "set textContent", (_, arguments) =>
                 {
                     texts[id] = TypeConverter.ToString(arguments.At(0));
                     core.Write(string.Join("\n", texts.Values));
                     return JsValue.Undefined;
                 }), enumerable: true, configurable: true));
-            return elements[id] = element;
+            return element;
         }
 
         // Sends a request through the view; its answer, or its failure, comes back as a step of the loop.
