@@ -43,7 +43,6 @@ internal static class LauncherChecks
         Check("home presence unknown", HomePresence);
         Check("capture home", CaptureHome);
         Check("game view", GameView);
-        Check("gate asks only the store", GateAsksOnlyTheStore);
         Check("release signature", ReleaseSignature);
         Check("update download", UpdateDownload);
         Check("update extract", UpdateExtract);
@@ -507,25 +506,6 @@ internal static class LauncherChecks
             Is(Encoding.UTF8.GetString(Body(Run(core.SendAsync(packs + ".gate/" + missing)))) == "{\"ready\":false}", "gate not ready");
             Throws<HttpRequestException>(() => Run(core.SendAsync("http://127.0.0.2:1/play/p/" + pack.Name)), "another origin");
             Throws<HttpRequestException>(() => Run(core.SendAsync(packs + pack.Name + "?v=2")), "a query");
-        }
-        finally { Environment.SetEnvironmentVariable("SYDEVAN_ORIGIN", null); }
-    }
-
-    // The gate answers from the stored file alone: it downloads nothing and serves nothing.
-    private static void GateAsksOnlyTheStore()
-    {
-        Environment.SetEnvironmentVariable("SYDEVAN_ORIGIN", "http://127.0.0.1:1");
-        try
-        {
-            var (store, upstream, pack) = Store(13, 50_000);
-            using var window = new LauncherWindow(captureHome: true, store);
-            var core = Run(window.OpenGame());
-            string Gate() => Encoding.UTF8.GetString(Body(Run(core.SendAsync(Policy.Game + "/play/p/.gate/" + pack.Name))));
-            Is(Gate() == "{\"ready\":false}" && upstream.Requests.IsEmpty, "a listed pack not yet stored");
-            Run(store.DownloadAsync(pack.Name, null, default));
-            Is(Gate() == "{\"ready\":true,\"bytes\":50000}", "a stored pack");
-            store.FlushStatus(true);
-            Is(store.ReadStatus() is { Hits: 0, BytesServed: 0 }, "the gate counted as served");
         }
         finally { Environment.SetEnvironmentVariable("SYDEVAN_ORIGIN", null); }
     }

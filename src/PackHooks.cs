@@ -167,9 +167,8 @@ internal sealed class PackHooks
             Enter();
             string? path;
             // Resolution is bounded by Budget (12 s). Failures that IsFailure accepts become "not
-            // local". The gate only verifies the stored file: asking neither downloads nor serves.
-            string stored = store.FinalPath(name);
-            try { path = gate ? await store.VerifyAsync(stored, name, lifetime) ? stored : null : await store.ResolveAsync(name, Budget, lifetime); }
+            // local".
+            try { path = await store.ResolveAsync(name, Budget, lifetime); }
             catch (Exception ex) when (PackStore.IsFailure(ex)) { path = null; }
             if (gate)
             {
