@@ -153,9 +153,13 @@ internal sealed record NewsFeed(IReadOnlyList<NewsItem> Items, bool BuiltIn)
             // Drawing into a new bitmap frees it from the MemoryStream, which GDI+ images loaded
             // from a stream otherwise need kept open.
             var copy = new Bitmap(raw.Width, raw.Height, PixelFormat.Format32bppPArgb);
-            using var graphics = Graphics.FromImage(copy);
-            graphics.DrawImage(raw, new Rectangle(0, 0, raw.Width, raw.Height));
-            return copy;
+            try
+            {
+                using var graphics = Graphics.FromImage(copy);
+                graphics.DrawImage(raw, new Rectangle(0, 0, raw.Width, raw.Height));
+                return copy;
+            }
+            catch { copy.Dispose(); throw; }
         }
         catch (Exception exception) when (exception is ArgumentException or OutOfMemoryException or ExternalException or InvalidOperationException) { return null; }
     }

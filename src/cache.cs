@@ -150,7 +150,9 @@ internal sealed class PackCounters
 {
     private long hits, misses, rejected, downloads, failures, prefetched,
         bytesDownloaded, bytesServed, prunedFiles, prunedBytes;
-    public DateTime? PrunedAt;
+    // The last prune's time as DateTime.ToBinary, 0 for none since the last call, so it is
+    // swapped whole like the counts.
+    private long prunedAt;
 
     public void Hit(long bytes) { Interlocked.Increment(ref hits); Interlocked.Add(ref bytesServed, bytes); }
     public void Miss() => Interlocked.Increment(ref misses);
@@ -162,7 +164,7 @@ internal sealed class PackCounters
     public void Prefetched() => Interlocked.Increment(ref prefetched);
     public void Pruned(DateTime at, int files, long bytes)
     {
-        PrunedAt = at;
+        Interlocked.Exchange(ref prunedAt, at.ToBinary());
         Interlocked.Add(ref prunedFiles, files);
         Interlocked.Add(ref prunedBytes, bytes);
     }
@@ -185,7 +187,7 @@ internal sealed class PackCounters
         s.PrunedFiles += Interlocked.Exchange(ref prunedFiles, 0);
         s.PrunedBytes += Interlocked.Exchange(ref prunedBytes, 0);
         // Only replaced when a prune happened since the last call.
-        if (PrunedAt is { } t) { s.LastPruneUtc = t; PrunedAt = null; }
+        if (Interlocked.Exchange(ref prunedAt, 0) is var t and not 0) s.LastPruneUtc = DateTime.FromBinary(t);
     }
 }
 
