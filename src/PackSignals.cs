@@ -32,7 +32,7 @@ internal static class PackSignals
         bool nextLoading = false;
         bool nextPlaying = false;
         // A set event in either slot turns the flag on.
-        for (int slot = 1; slot <= 2; slot++)
+        for (int slot = 1; slot <= Program.MaxSlots; slot++)
         {
             nextLoading |= IsSet(Name("loading", slot));
             nextPlaying |= IsSet(Name("playing", slot));

@@ -61,7 +61,7 @@ internal sealed partial class PackStore : IDisposable
             ConnectTimeout = TimeSpan.FromSeconds(15),
             PooledConnectionLifetime = TimeSpan.FromMinutes(5),
         }, true) { Timeout = Timeout.InfiniteTimeSpan };
-        client.DefaultRequestHeaders.UserAgent.ParseAdd("SydeVan/0.2.1 (packs)");
+        client.DefaultRequestHeaders.UserAgent.ParseAdd($"SydeVan/{Policy.Version} (packs)");
         // A failure here is swallowed so construction succeeds. Downloads and pruning create the
         // folder again and fail there instead.
         try { Directory.CreateDirectory(Work); }
@@ -200,7 +200,7 @@ internal sealed partial class PackStore : IDisposable
             using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 1, FileOptions.SequentialScan | FileOptions.Asynchronous);
             // the manifest length is the cheap first reject; a name not (yet) in any list
             // keeps the length sanity cap as its own first reject.
-            if (expected != null ? file.Length != expected.Bytes : file.Length is < 1 or > 2_000_000_000L) return false;
+            if (expected != null ? file.Length != expected.Bytes : file.Length is < 1 or > PackList.MaxPackBytes) return false;
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             // `Rent` may return a larger array, so reads are sliced to 1 MiB.
             var buffer = ArrayPool<byte>.Shared.Rent(1048576);
@@ -495,7 +495,7 @@ internal sealed partial class PackStore : IDisposable
                 var status = ReadStatus();
                 counters.AddTo(status);
                 status.Format = 1;
-                status.Launcher = "0.2.1";
+                status.Launcher = Policy.Version;
                 status.UpdatedUtc = now();
                 long files = 0, bytes = 0;
                 foreach (var file in Directory.GetFiles(Root, "*.pck"))

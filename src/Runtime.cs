@@ -17,7 +17,7 @@ internal sealed record LauncherRelease(
         string Text(string name) => root.GetProperty(name).GetString()
             ?? throw new JsonException(name);
         var version = Text("version");
-        if (!System.Version.TryParse(version, out _) || Text("platform") != "win-x64")
+        if (!System.Version.TryParse(version, out _) || Text("platform") != LauncherUpdate.Platform)
             throw new JsonException("version");
         if (!Uri.TryCreate(Text("download_url"), UriKind.Absolute, out var download)
             || !Policy.DownloadAllowed(download)
@@ -40,7 +40,7 @@ internal sealed record LauncherRelease(
             new string(note.Where(c => !char.IsControl(c)).Take(160).ToArray()), signature);
     }
 
-    public bool Signed(string publicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAESLN2WVtQOn+Ghef7M17HssjSSklGsY8WfIc2cmfbNb4O8Q/rRkt3hsdM3O6f/BA3kK9lcU/OGl8eI/SKMj8Tjg==")
+    public bool Signed(string publicKey = LauncherUpdate.PublicKey)
     {
         using var key = System.Security.Cryptography.ECDsa.Create();
         key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey), out _);

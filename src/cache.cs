@@ -196,7 +196,7 @@ internal sealed class PackCounters
 internal sealed class PackStatus
 {
     public int Format { get; set; } = 1;
-    public string Launcher { get; set; } = "0.2.1";
+    public string Launcher { get; set; } = Policy.Version;
     public DateTime? UpdatedUtc { get; set; }
     public long Hits { get; set; }
     public long Misses { get; set; }
