@@ -176,13 +176,12 @@ internal static class LauncherUpdate
     public static Process Restart(string exePath)
     {
         // The new process receives this process id so it can signal it and wait for it to exit.
-        var started = Process.Start(new ProcessStartInfo(exePath)
+        return Process.Start(new ProcessStartInfo(exePath)
         {
             UseShellExecute = false,
             WorkingDirectory = Path.GetDirectoryName(exePath)!,
             ArgumentList = { "--after-update", Environment.ProcessId.ToString() }
-        });
-        return started!;
+        })!;
     }
 
     /// <summary>

@@ -51,8 +51,7 @@ internal sealed class PackHooks
     {
         Directory.CreateDirectory(store.Root);
         var hooks = new PackHooks(environment, store, origin, lifetime);
-        string support = store.Root;
-        core.SetVirtualHostNameToFolderMapping(FilesHost, support, CoreWebView2HostResourceAccessKind.Allow);
+        core.SetVirtualHostNameToFolderMapping(FilesHost, store.Root, CoreWebView2HostResourceAccessKind.Allow);
         // Both origins, the configured one and production, each with its own filter.
         foreach (string site in new[] { hooks.origin, ProductionOrigin }.Distinct(StringComparer.OrdinalIgnoreCase))
             core.AddWebResourceRequestedFilter($"{site}/play/p/*", CoreWebView2WebResourceContext.All,
