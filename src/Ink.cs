@@ -185,9 +185,9 @@ internal sealed class InkButton : Button
 
         // 안쪽 테두리.
         var inner = RectangleF.Inflate(box, -5 * s, -5 * s);
-        var hatch = Ink.A(Ink.Umber, Enabled ? 90 : 50);
+        var innerColor = Ink.A(Ink.Umber, Enabled ? 90 : 50);
         using (var hp = Ink.Round(inner, Math.Max(1, dia - 3)))
-        using (var hpen = new Pen(hatch)) g.DrawPath(hpen, hp);
+        using (var hpen = new Pen(innerColor)) g.DrawPath(hpen, hp);
 
         // 양옆 마름모 — 충분히 큰 버튼에만.
         if (r.Height >= 48 && r.Width >= 200)
@@ -222,10 +222,10 @@ internal sealed class InkButton : Button
         using (var pen = new Pen(!Enabled ? Ink.A(Ink.Gold, 52)
             : hover ? Ink.A(Ink.GoldBright, 235) : Ink.A(Ink.Gold, 125)))
             g.DrawPath(pen, path);
-        var seal = box;
-        if (down) seal.Offset(0, 1);
+        var printed = box;
+        if (down) printed.Offset(0, 1);
         Ink.Draw(g, Text, Font, !Enabled ? Ink.A(Ink.Muted, 150) : hover ? Color.FromArgb(248, 232, 192) : Ink.GoldLight,
-            seal, StringAlignment.Center, StringAlignment.Center);
+            printed, StringAlignment.Center, StringAlignment.Center);
     }
 
     // 창틀 — 배경 없이 글리프만. 호버할 때만 바탕을 깐다(닫기는 빨강).

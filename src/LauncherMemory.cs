@@ -52,15 +52,15 @@ internal static class LauncherMemory
     {
         // The total starts with this process. WebView2 processes that are neither renderer nor GPU
         // are added to the same total.
-        long pages = 0, gpu = 0, far = Private(Environment.ProcessId);
+        long pages = 0, gpu = 0, other = Private(Environment.ProcessId);
         foreach (var info in environment.GetProcessInfos())
         {
             var bytes = Private(info.ProcessId);
             if (info.Kind == CoreWebView2ProcessKind.Renderer) pages += bytes;
             else if (info.Kind == CoreWebView2ProcessKind.Gpu) gpu += bytes;
-            else far += bytes;
+            else other += bytes;
         }
-        return new(pages, gpu, far);
+        return new(pages, gpu, other);
     }
 
     /// <summary>

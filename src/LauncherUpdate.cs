@@ -271,9 +271,9 @@ internal static class Program
         {
             int exit;
             try { exit = LauncherChecks.Run(); }
-            catch (Exception test)
+            catch (Exception error)
             {
-                File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "launcher-checks-error.txt"), test.ToString());
+                File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "launcher-checks-error.txt"), error.ToString());
                 exit = 2;
             }
             Environment.Exit(exit);

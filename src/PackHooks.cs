@@ -65,10 +65,10 @@ internal sealed class PackHooks
     // /play pages.
     public static string Script(string origin)
     {
-        using Stream described = Assembly.GetExecutingAssembly()
+        using Stream resource = Assembly.GetExecutingAssembly()
             .GetManifestResourceStream("launcher-pack-store.js")
             ?? throw new IOException("The launcher pack script is missing.");
-        using StreamReader reader = new(described);
+        using StreamReader reader = new(resource);
         string source = reader.ReadToEnd();
         // The origin is JSON-serialized into a quoted JS literal. The regex accepts "/play" and
         // "/play/..." but not "/player".
