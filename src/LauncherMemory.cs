@@ -29,7 +29,7 @@ internal static class LauncherMemory
     [DllImport("kernel32.dll", EntryPoint = "K32GetProcessMemoryInfo")]
     private static extern bool GetProcessMemoryInfo(nint process, out Counters counters, uint size);
 
-    // Why: PROCESS_QUERY_LIMITED_INFORMATION — só lê, não pede direito de matar o processo
+    // PROCESS_QUERY_LIMITED_INFORMATION — só lê, não pede direito de matar o processo
     private const uint QueryLimited = 0x1000;
 
     public static long Private(int id)
@@ -47,7 +47,7 @@ internal static class LauncherMemory
         finally { CloseHandle(handle); }
     }
 
-    // What: páginas (renderizadores) do WebView2, GPU do WebView2 e o resto, somado a este processo
+    // Páginas (renderizadores) do WebView2, GPU do WebView2 e o resto, somado a este processo
     public static MemoryUse Sample(CoreWebView2Environment environment)
     {
         // The total starts with this process. WebView2 processes that are neither renderer nor GPU

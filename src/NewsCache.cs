@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace SydeVan;
 
-// Why: arquivo temporário na mesma pasta e renomeio, de forma a que uma queda no meio não deixe um JSON pela metade para a próxima vez
+// Arquivo temporário na mesma pasta e renomeio, de forma a que uma queda no meio não deixe um JSON pela metade para a próxima vez
 internal static class NewsCache
 {
     public static string Folder => Path.Combine(Preferences.DirectoryPath, "home");

@@ -86,7 +86,7 @@ internal sealed record NewsFeed(IReadOnlyList<NewsItem> Items, bool BuiltIn)
             // The limit counts output characters before the final Trim. With max 4, "ab  c d"
             // gives "ab c".
             if (output.Length >= max) break;
-            // What: controles e espaços viram um único espaço
+            // Controles e espaços viram um único espaço
             var control = char.IsControl(raw) || raw is '\u200E' or '\u200F' or (>= '\u202A' and <= '\u202E') or (>= '\u2066' and <= '\u2069') or '\uFEFF';
             if (control) { if (output.Length > 0 && output[^1] != ' ') output.Append(' '); continue; }
             // Both halves of a surrogate pair are dropped, so characters outside the BMP vanish,
