@@ -335,7 +335,7 @@ internal static class Policy
     public const string GameOrigin = "https://" + GameHost;
     public const string Version = "0.2.1";
     public const string CommunityUrl = "https://open.kakao.com/o/g3H14bli";
-    public const string ReleaseUrl = "https://play.dalbelix.example/launcher/release.json";
+    public const string ReleaseUrl = GameOrigin + "/launcher/release.json";
     public const string PresenceUrl = GameOrigin + "/launcher/presence.json";
 
     // SYDEVAN_ORIGIN (such as http://127.0.0.1:8765) points every address the launcher calls at

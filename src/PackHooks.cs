@@ -18,7 +18,7 @@ namespace SydeVan;
 internal sealed class PackHooks
 {
     public const string FilesHost = "packs.dalbelix.example";
-    public const string ProductionOrigin = "https://play.dalbelix.example";
+    public const string ProductionOrigin = Policy.GameOrigin;
     public const string GatePrefix = "/play/p/.gate/";
     public const string PackPrefix = "/play/p/";
     /// <summary>
